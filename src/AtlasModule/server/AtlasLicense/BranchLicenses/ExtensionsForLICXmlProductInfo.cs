@@ -1,0 +1,18 @@
+using CALBEREL.Atlas.XML.License;
+
+namespace CALBEREL.Atlas.License
+{
+    internal static class ExtensionsForLICXmlProductInfo
+    {
+        public static string GetName(this LICXmlProductInfo xmlProductInfo)
+        {
+            var productCode = int.Parse(xmlProductInfo.Code);
+            ATProductCode parse = ATProductCode.Parse(productCode);
+            if (parse.Code == -1)
+            {
+                return xmlProductInfo.Description;
+            }
+            return parse.Name;
+        }
+    }
+}
