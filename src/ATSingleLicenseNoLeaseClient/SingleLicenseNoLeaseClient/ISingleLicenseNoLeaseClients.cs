@@ -17,7 +17,7 @@ namespace CALBEREL.Atlas.License
     /// <param name="released">List of license configg requests with freed licenses</param>
     void Notify( List<ATLicenseUserConfigRequestData> allocated, 
                  List<ATLicenseUserConfigRequestData> notAllocated,
-                 List<ATLicenseUserConfigRequestData> released );
+                 List<ATLicenseUserConfigRequestData> released = null );
 
     /// <summary>
     /// Called from dispose to release resources

@@ -156,7 +156,7 @@ namespace CALBEREL.Atlas.License
         {
             if (ATProductCode.IsLeased(licenseResponse.ProductInfo.Code))
             {
-                if (licenseResponse.State != LicenseResponse.enumState.Successful)
+                if (licenseResponse.State != LicenseResponseState.LicenseLeasedForUser)
                     return _builderForNoMoreLicenseClients.Build(licenseResponse);
 
                 return _builderForLeasedLicenseClients.Build(licenseResponse);
@@ -225,7 +225,7 @@ namespace CALBEREL.Atlas.License
                 List<LicenseResponse> allClients = _leasedLicenses.GetMultipleLicenses(request);
                 foreach (LicenseResponse licenseResponse in allClients)
                 {
-                    if (licenseResponse.State == LicenseResponse.enumState.Successful)
+                    if (licenseResponse.State == LicenseResponseState.LicenseLeasedForUser)
                     {
                         ATSingleLicenseClient client = BuildClient(licenseResponse, request);
                         single.Add(client);
@@ -351,7 +351,7 @@ namespace CALBEREL.Atlas.License
             // PathToTempFile enthält lizenzpackage im tmp Verzeichnis
             LicenseFileInfoResult licenseFileValidationResult = _licenseInfo.IsValid(saveFileResult.PathToTempFile, fileName, licenseFileContent);
 
-            if (licenseFileValidationResult.State == LicenseFileInfoResult.States.RuntimeError)
+            if (licenseFileValidationResult.State == LicenseFileInfoResult.States.Invalid)
             {
                 _licenseFileServices.DeleteFile(saveFileResult.PathToTempFile);
                 throw new ATException(licenseFileValidationResult.ErrorMessage);

@@ -14,5 +14,10 @@ namespace CALBEREL.Atlas.License
             }
             return parse.Name;
         }
+
+        public static ATLicenseProductInfo ToLicenseProductInfo(this LICXmlProductInfo xmlProductInfo)
+        {
+            return LICConverts.ToLicenseProductInfo(xmlProductInfo);
+        }
     }
 }

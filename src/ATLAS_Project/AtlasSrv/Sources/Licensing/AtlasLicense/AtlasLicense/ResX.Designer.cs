@@ -512,5 +512,161 @@ namespace CALBEREL.Atlas.License {
                return new CALBEREL.Atlas.Resource.ATResourceString("AtlasSrv", "ids_rightFederationAllowScreenSharing");
             }
         }
+        
+        public static string Ids_LicenseExpiresInACoupleOfDaysProduct(global::System.Object arg0, global::System.Object arg1) {
+            return CALBEREL.Atlas.Resource.ATResourceServices.Format("AtlasSrv", "ids_LicenseExpiresInACoupleOfDaysProduct",new object[] {arg0, arg1});
+        }
+        
+        public static string Ids_LicenseOwnerUnknowned {
+            get {
+                return CALBEREL.Atlas.Resource.ATResourceServices.GetString("AtlasSrv", "ids_LicenseOwnerUnknowned");
+            }
+        }
+        
+        public static CALBEREL.Atlas.Resource.ATResourceString Ids_LicenseOwnerUnknownedObj {
+            get {
+               return new CALBEREL.Atlas.Resource.ATResourceString("AtlasSrv", "ids_LicenseOwnerUnknowned");
+            }
+        }
+        
+        public static string Ids_LicenseExpiredSinceYesterdayTest {
+            get {
+                return CALBEREL.Atlas.Resource.ATResourceServices.GetString("AtlasSrv", "ids_LicenseExpiredSinceYesterdayTest");
+            }
+        }
+        
+        public static CALBEREL.Atlas.Resource.ATResourceString Ids_LicenseExpiredSinceYesterdayTestObj {
+            get {
+               return new CALBEREL.Atlas.Resource.ATResourceString("AtlasSrv", "ids_LicenseExpiredSinceYesterdayTest");
+            }
+        }
+        
+        public static string Ids_LicenseExpiredSinceYesterdayProduct {
+            get {
+                return CALBEREL.Atlas.Resource.ATResourceServices.GetString("AtlasSrv", "ids_LicenseExpiredSinceYesterdayProduct");
+            }
+        }
+        
+        public static CALBEREL.Atlas.Resource.ATResourceString Ids_LicenseExpiredSinceYesterdayProductObj {
+            get {
+               return new CALBEREL.Atlas.Resource.ATResourceString("AtlasSrv", "ids_LicenseExpiredSinceYesterdayProduct");
+            }
+        }
+        
+        public static string Ids_LicenseExpiredSinceACoupleOfDaysTest(global::System.Object arg0, global::System.Object arg1) {
+            return CALBEREL.Atlas.Resource.ATResourceServices.Format("AtlasSrv", "ids_LicenseExpiredSinceACoupleOfDaysTest",new object[] {arg0, arg1});
+        }
+        
+        public static CALBEREL.Atlas.Resource.ATResourceString Ids_LicenseExpiredSinceACoupleOfDaysTestObj(global::System.Object arg0, global::System.Object arg1) {
+           return new CALBEREL.Atlas.Resource.ATResourceString("AtlasSrv", "ids_LicenseExpiredSinceACoupleOfDaysTest",new object[] {arg0, arg1});
+        }
+        
+        public static string Ids_LicenseExpiredSinceACoupleOfDaysProduct(global::System.Object arg0, global::System.Object arg1) {
+            return CALBEREL.Atlas.Resource.ATResourceServices.Format("AtlasSrv", "ids_LicenseExpiredSinceACoupleOfDaysProduct",new object[] {arg0, arg1});
+        }
+        
+        public static CALBEREL.Atlas.Resource.ATResourceString Ids_LicenseExpiredSinceACoupleOfDaysProductObj(global::System.Object arg0, global::System.Object arg1) {
+           return new CALBEREL.Atlas.Resource.ATResourceString("AtlasSrv", "ids_LicenseExpiredSinceACoupleOfDaysProduct",new object[] {arg0, arg1});
+        }
+        
+        public static string Ids_DemoLanguageInfo(global::System.Object arg0) {
+            return CALBEREL.Atlas.Resource.ATResourceServices.Format("AtlasSrv", "ids_DemoLanguageInfo",new object[] {arg0});
+        }
+        
+        public static CALBEREL.Atlas.Resource.ATResourceString Ids_DemoLanguageInfoObj(global::System.Object arg0) {
+           return new CALBEREL.Atlas.Resource.ATResourceString("AtlasSrv", "ids_DemoLanguageInfo",new object[] {arg0});
+        }
+        
+        public static string Ids_ProductLanguageInfo(global::System.Object arg0) {
+            return CALBEREL.Atlas.Resource.ATResourceServices.Format("AtlasSrv", "ids_ProductLanguageInfo",new object[] {arg0});
+        }
+        
+        public static CALBEREL.Atlas.Resource.ATResourceString Ids_ProductLanguageInfoObj(global::System.Object arg0) {
+           return new CALBEREL.Atlas.Resource.ATResourceString("AtlasSrv", "ids_ProductLanguageInfo",new object[] {arg0});
+        }
+        
+        public static string Ids_LicenseAddBranchBranchAlreadyExistsException(global::System.Object arg0) {
+            return CALBEREL.Atlas.Resource.ATResourceServices.Format("AtlasSrv", "ids_LicenseAddBranchBranchAlreadyExistsException",new object[] {arg0});
+        }
+        
+        public static CALBEREL.Atlas.Resource.ATResourceString Ids_LicenseAddBranchBranchAlreadyExistsExceptionObj(global::System.Object arg0) {
+           return new CALBEREL.Atlas.Resource.ATResourceString("AtlasSrv", "ids_LicenseAddBranchBranchAlreadyExistsException",new object[] {arg0});
+        }
+        
+        public static string Ids_LicenseBranchDoesNotExistsException(global::System.Object arg0, global::System.Object arg1, global::System.Object arg2) {
+            return CALBEREL.Atlas.Resource.ATResourceServices.Format("AtlasSrv", "ids_LicenseBranchDoesNotExistsException",new object[] {arg0, arg1, arg2});
+        }
+        
+        public static CALBEREL.Atlas.Resource.ATResourceString Ids_LicenseBranchDoesNotExistsExceptionObj(global::System.Object arg0, global::System.Object arg1, global::System.Object arg2) {
+           return new CALBEREL.Atlas.Resource.ATResourceString("AtlasSrv", "ids_LicenseBranchDoesNotExistsException",new object[] {arg0, arg1, arg2});
+        }
+        
+        public static string Ids_ATDataDBAccessException(global::System.Object arg0) {
+            return CALBEREL.Atlas.Resource.ATResourceServices.Format("AtlasSrv", "ids_ATDataDBAccessException",new object[] {arg0});
+        }
+        
+        public static CALBEREL.Atlas.Resource.ATResourceString Ids_ATDataDBAccessExceptionObj(global::System.Object arg0) {
+           return new CALBEREL.Atlas.Resource.ATResourceString("AtlasSrv", "ids_ATDataDBAccessException",new object[] {arg0});
+        }
+        
+        public static string Ids_CantStoreLicensePackage(global::System.Object arg0, global::System.Object arg1, global::System.Object arg2) {
+            return CALBEREL.Atlas.Resource.ATResourceServices.Format("AtlasSrv", "ids_CantStoreLicensePackage",new object[] {arg0, arg1, arg2});
+        }
+        
+        public static CALBEREL.Atlas.Resource.ATResourceString Ids_CantStoreLicensePackageObj(global::System.Object arg0, global::System.Object arg1, global::System.Object arg2) {
+           return new CALBEREL.Atlas.Resource.ATResourceString("AtlasSrv", "ids_CantStoreLicensePackage",new object[] {arg0, arg1, arg2});
+        }
+        
+        public static string Ids_CantRenameFile(global::System.Object arg0, global::System.Object arg1, global::System.Object arg2) {
+            return CALBEREL.Atlas.Resource.ATResourceServices.Format("AtlasSrv", "ids_CantRenameFile",new object[] {arg0, arg1, arg2});
+        }
+        
+        public static CALBEREL.Atlas.Resource.ATResourceString Ids_CantRenameFileObj(global::System.Object arg0, global::System.Object arg1, global::System.Object arg2) {
+           return new CALBEREL.Atlas.Resource.ATResourceString("AtlasSrv", "ids_CantRenameFile",new object[] {arg0, arg1, arg2});
+        }
+        
+        public static string Ids_CantDeleteFile(global::System.Object arg0, global::System.Object arg1) {
+            return CALBEREL.Atlas.Resource.ATResourceServices.Format("AtlasSrv", "ids_CantDeleteFile",new object[] {arg0, arg1});
+        }
+        
+        public static CALBEREL.Atlas.Resource.ATResourceString Ids_CantDeleteFileObj(global::System.Object arg0, global::System.Object arg1) {
+           return new CALBEREL.Atlas.Resource.ATResourceString("AtlasSrv", "ids_CantDeleteFile",new object[] {arg0, arg1});
+        }
+        
+        public static string Ids_LicensePackageValid {
+            get {
+                return CALBEREL.Atlas.Resource.ATResourceServices.GetString("AtlasSrv", "ids_LicensePackageValid");
+            }
+        }
+        
+        public static CALBEREL.Atlas.Resource.ATResourceString Ids_LicensePackageValidObj {
+            get {
+               return new CALBEREL.Atlas.Resource.ATResourceString("AtlasSrv", "ids_LicensePackageValid");
+            }
+        }
+        
+        public static string Ids_LicensePackageUnreadable(global::System.Object arg0) {
+            return CALBEREL.Atlas.Resource.ATResourceServices.Format("AtlasSrv", "ids_LicensePackageUnreadable",new object[] {arg0});
+        }
+        
+        public static CALBEREL.Atlas.Resource.ATResourceString Ids_LicensePackageUnreadableObj(global::System.Object arg0) {
+           return new CALBEREL.Atlas.Resource.ATResourceString("AtlasSrv", "ids_LicensePackageUnreadable",new object[] {arg0});
+        }
+        
+        public static string Ids_LicensePackageInvalidHardwareId(global::System.Object arg0) {
+            return CALBEREL.Atlas.Resource.ATResourceServices.Format("AtlasSrv", "ids_LicensePackageInvalidHardwareId",new object[] {arg0});
+        }
+        
+        public static CALBEREL.Atlas.Resource.ATResourceString Ids_LicensePackageInvalidHardwareIdObj(global::System.Object arg0) {
+           return new CALBEREL.Atlas.Resource.ATResourceString("AtlasSrv", "ids_LicensePackageInvalidHardwareId",new object[] {arg0});
+        }
+        
+        public static string Ids_LicenseFileAlreadyInUse(global::System.Object arg0) {
+            return CALBEREL.Atlas.Resource.ATResourceServices.Format("AtlasSrv", "ids_LicenseFileAlreadyInUse",new object[] {arg0});
+        }
+        
+        public static CALBEREL.Atlas.Resource.ATResourceString Ids_LicenseFileAlreadyInUseObj(global::System.Object arg0) {
+           return new CALBEREL.Atlas.Resource.ATResourceString("AtlasSrv", "ids_LicenseFileAlreadyInUse",new object[] {arg0});
+        }
     }
 }

@@ -7,6 +7,7 @@ using System.Xml.Linq;
 
 namespace CALBEREL.Atlas.License
 {
+    using Directory = System.IO.Directory;
     public class LicenseFileServices
     {
         private const string LogSource = "ATLicenseServer - LicenseFileServices";
