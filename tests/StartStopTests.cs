@@ -1,20 +1,48 @@
-using System.Threading;
-using CALBEREL.Atlas.License;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace AtlasLicense.Tests
 {
+    /// <summary>Jobs 1 and 2 through the start: the example host runs ATLicenseServer.Instance in its own process.</summary>
     public class StartStopTests
     {
         [Fact]
-        public void Server_without_licence_folder_is_alive_and_Close_ends_its_notification_thread()
+        public void Host_starts_without_licence_folder_answers_and_ends_by_itself_with_a_stable_hardware_id()
         {
-            using (var host = new TestHost())
+            var registry = Path.Combine(Path.GetTempPath(), "atlas-license-registry-" + Guid.NewGuid().ToString("N"));
+            try
             {
-                var server = host.Start();
-                Assert.True(server.IsAlive());
-                Assert.Empty(server.GetProductLicensesInfoList());
-                server.Close();
+                var first = RunHost(registry);
+                var second = RunHost(registry);
+
+                Assert.Contains("IsAlive: True", first);
+                var id = Regex.Match(first, "Hardware id: (.*)").Groups[1].Value.Trim();
+                Assert.Matches("^([QAZ2WSX3EDC4RFV5TGB6YHN7UJM8K9LP]{5}-)+[QAZ2WSX3EDC4RFV5TGB6YHN7UJM8K9LP]{1,5}$", id);
+                Assert.Contains("Hardware id: " + id, second);
+            }
+            finally
+            {
+                Directory.Delete(registry, true);
+            }
+        }
+
+        private static string RunHost(string registry)
+        {
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LicenseServerHost.exe");
+            var start = new ProcessStartInfo("mono", $"\"{exe}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+            using (var process = Process.Start(start))
+            {
+                process.ErrorDataReceived += (s, e) => { };
+                process.BeginErrorReadLine();
+                var output = process.StandardOutput.ReadToEndAsync();
+                Assert.True(process.WaitForExit(60000), "the host did not end after Close()");
+                Assert.Equal(0, process.ExitCode);
+                return output.Result;
             }
         }
     }

@@ -97,15 +97,15 @@ namespace AtlasLicense.Tests
             ServerInstance.CloseOnExit();
         }
 
-        /// <summary>Writes the package into the licence folder and starts a server behind the hardware-id check.</summary>
-        public ATLicenseServer Start(string packageXml = null)
+        /// <summary>Writes the package into the licence folder and starts a server, by default behind the hardware-id check.</summary>
+        public ATLicenseServer Start(string packageXml = null, IHardwareId hardwareId = null)
         {
             if (packageXml != null)
             {
                 Directory.CreateDirectory(LicenseFolder);
                 File.WriteAllText(Path.Combine(LicenseFolder, "license.xml"), packageXml);
             }
-            var licenseInfo = new CALBEREL.Atlas.License.LicenseInfo.LicenseInfo(new AcceptingHardwareId(), new CALBEREL.Atlas.License.LicenseInfo.LicenseInfoFileParser());
+            var licenseInfo = new CALBEREL.Atlas.License.LicenseInfo.LicenseInfo(hardwareId ?? new AcceptingHardwareId(), new CALBEREL.Atlas.License.LicenseInfo.LicenseInfoFileParser());
             var server = new ATLicenseServer(new LeasedLicenses(), licenseInfo, new LeasedServerLicense(), new LeasedSoftwareAssuranceLicense());
             _servers.Add(server);
             return server;
