@@ -30,7 +30,7 @@ namespace AtlasLicense.Tests
     {
         public int Code, Edition = 1, Version = 9, Count = 1, LeaseTime = 600;
         public bool ForUsers = true, Demo;
-        public string Expires, Description;
+        public string Expires;
         public string Guid = ATGuid.NewGuid().ToString();
 
         public Lic(int code) { Code = code; }
@@ -38,7 +38,7 @@ namespace AtlasLicense.Tests
         public string ToXml()
         {
             var kind = Demo ? "ProductDemoLicense" : "ProductLicense";
-            var description = Description ?? "Product " + Code;
+            var description = "Product " + Code;
             var expires = Expires == null ? "" : $"<ExpirationDate>{Expires}</ExpirationDate>";
             return $"<{kind}><Signature><SignedInfo/><SignatureValue/><Object><Guid>{Guid}</Guid><SerialNumber>SN-{Code}</SerialNumber>" +
                    $"<Description>{description}</Description><ProductInfo Code=\"{Code}\" Edition=\"{Edition}\" Version=\"{Version}\" Bundle=\"0\" Description=\"{description}\"/>" +
@@ -78,7 +78,9 @@ namespace AtlasLicense.Tests
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "atlas-license-tests", Guid.NewGuid().ToString("N"));
         public string LicenseFolder => Path.Combine(Folder, "Licenses");
-        public readonly ATUserManager Users = new ATUserManager();
+        // the host registers one user manager per process (UserRepository keeps the first it finds): each test host empties it
+        private static readonly ATUserManager SharedUsers = new ATUserManager();
+        public readonly ATUserManager Users = SharedUsers;
         public readonly ATContainerManager Containers = new ATContainerManager();
         public readonly ATCCSrvManager ClientConfig = new ATCCSrvManager();
         private readonly System.Collections.Generic.List<ATLicenseServer> _servers = new System.Collections.Generic.List<ATLicenseServer>();
@@ -86,6 +88,14 @@ namespace AtlasLicense.Tests
         public TestHost()
         {
             Directory.CreateDirectory(Folder);
+            lock (Users.SyncRoot)
+            {
+                Users.Users.Clear();
+                Users.Branches.Clear();
+                Users.ConfigGroups.Clear();
+                Users.UpdateLicenseCountAssigned(null);
+                Users.UpdateLicenseCountConfigured(null);
+            }
             File.WriteAllText(Path.Combine(Folder, "atlas.xml"), $"<atlas><license path=\"{LicenseFolder}\"/></atlas>");
             ATLoaderServices.ConfigFilePath = Path.Combine(Folder, "atlas.xml");
             ATLoaderServices.RegisterObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameUserManager, Users);

@@ -235,7 +235,7 @@ namespace CALBEREL.Atlas.User
                 return true;
             }
 
-            return Contains(user.Name, name) || Contains(user.AccountName, name);
+            return Contains(user.Name, name) || Contains(user.AccountName, name) || Contains(user.ConfigGroupPath, name);
         }
 
         private static bool Contains(string text, string part)

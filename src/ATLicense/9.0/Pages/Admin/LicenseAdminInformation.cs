@@ -372,7 +372,7 @@ namespace CALBEREL.Atlas.License
 
         private ATUserLicenseListEntry CreateTapiLineLicenseListEntry(LeasedLicenseEntry leasedLicense, StringBuilder description)
         {
-            string id = leasedLicense.Id.ToString();
+            string id = leasedLicense.UsedBy;
             description.AppendLine(PbxRepository.GetLineUsers(id));
 
             return new ATUserLicenseListEntry(
