@@ -60,7 +60,7 @@ namespace CALBEREL.Atlas.XML.License
         /// <summary>
         /// Reads a licence package from a loaded document. Throws XmlException when it is no licence package.
         /// </summary>
-        public static LICXmlLicensePackage Load(XmlDocument document)
+        private static LICXmlLicensePackage Load(XmlDocument document)
         {
             XmlElement root = document.DocumentElement;
             if (root == null || root.LocalName != "LicensePackage")
