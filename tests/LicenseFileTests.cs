@@ -32,9 +32,13 @@ namespace AtlasLicense.Tests
                 Assert.Equal("The licence package is valid.", server.CheckLicensePackage(other, "other.xml"));
                 Assert.False(server.IsLicenseInstalled(45));
 
+                server.AddLicensePackage("renewed.xml", Package.WithServer(new Lic(21), new Lic(45)));
+                Assert.False(File.Exists(Path.Combine(host.LicenseFolder, "customer.xml")));
+                Assert.True(server.IsLicenseInstalled(45));
+
                 server.RemoveLicensePackage();
 
-                Assert.False(File.Exists(Path.Combine(host.LicenseFolder, "customer.xml")));
+                Assert.Empty(Directory.GetFiles(host.LicenseFolder));
                 Assert.False(server.IsLicenseInstalled(21));
                 Assert.Empty(server.GetInstalledLicensePackage().Licenses);
             }
