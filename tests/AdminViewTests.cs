@@ -36,7 +36,7 @@ namespace AtlasLicense.Tests
             using (var host = NewHost())
             {
                 var server = host.Start(Package.WithServer(new Lic(48) { Count = 2, Expires = "12/31/9999" }, new Lic(21), new Lic(0) { Count = 3 },
-                                                           new Lic(26) { Demo = true, Expires = InDays(30) }));
+                                                           new Lic(26) { Demo = true, Expires = Package.InDays(30) }));
                 var alice = AddUser(host, "Alice Smith", "Sales", "CORP\\u1");
                 Lease(server, 48, alice.ObjectGuid);
                 Allocate(server, alice, "1", 0);
@@ -99,7 +99,7 @@ namespace AtlasLicense.Tests
 
             using (var host = NewHost())
             {
-                var server = host.Start(Package.Xml(new Lic(9) { ForUsers = false }, new Lic(0) { Expires = InDays(10) }));
+                var server = host.Start(Package.Xml(new Lic(9) { ForUsers = false }, new Lic(0) { Expires = Package.InDays(10) }));
                 var row = ExpiryRows(server).Single();
                 var day = DateTime.Today.AddDays(10);
                 Assert.Equal(10, row["Validity"]);
@@ -137,7 +137,7 @@ namespace AtlasLicense.Tests
         {
             using (var host = NewHost())
             {
-                var server = host.Start(Package.WithServer(new Lic(0) { Count = 2 }, new Lic(0) { Count = 3, Demo = true, Expires = InDays(30) }));
+                var server = host.Start(Package.WithServer(new Lic(0) { Count = 2 }, new Lic(0) { Count = 3, Demo = true, Expires = Package.InDays(30) }));
                 for (var i = 1; i <= 3; i++)
                     Allocate(server, AddUser(host, "User " + i, "Sales", "CORP\\u" + i), i.ToString(), 0);
 
@@ -154,9 +154,9 @@ namespace AtlasLicense.Tests
             using (var host = NewHost())
             {
                 var server = host.Start(Package.Xml(new Lic(9) { ForUsers = false },
-                                                    new Lic(0) { Expires = InDays(10) }, new Lic(26) { Expires = InDays(10) }, new Lic(27) { Expires = InDays(20) },
-                                                    new Lic(44) { Expires = InDays(10), Demo = true }, new Lic(48) { Expires = InDays(10), Demo = true },
-                                                    new Lic(10) { Expires = InDays(-3) }, new Lic(35) { Expires = InDays(-5) }, new Lic(21) { Expires = InDays(-3), Demo = true }));
+                                                    new Lic(0) { Expires = Package.InDays(10) }, new Lic(26) { Expires = Package.InDays(10) }, new Lic(27) { Expires = Package.InDays(20) },
+                                                    new Lic(44) { Expires = Package.InDays(10), Demo = true }, new Lic(48) { Expires = Package.InDays(10), Demo = true },
+                                                    new Lic(10) { Expires = Package.InDays(-3) }, new Lic(35) { Expires = Package.InDays(-5) }, new Lic(21) { Expires = Package.InDays(-3), Demo = true }));
 
                 var products = ExpiryRows(server).ToDictionary(row => (string)row["LicenseProducts"], row => (int)row["Validity"]);
                 Assert.Equal(new Dictionary<string, int>
@@ -176,9 +176,9 @@ namespace AtlasLicense.Tests
             using (var host = NewHost())
             {
                 var server = host.Start(Package.Xml(new Lic(9) { ForUsers = false },
-                                                    new Lic(0) { Expires = InDays(0) }, new Lic(26) { Expires = InDays(1), Demo = true },
-                                                    new Lic(27) { Expires = InDays(5), Demo = true }, new Lic(44) { Expires = InDays(-2) },
-                                                    new Lic(48) { Expires = InDays(-5), Demo = true }));
+                                                    new Lic(0) { Expires = Package.InDays(0) }, new Lic(26) { Expires = Package.InDays(1), Demo = true },
+                                                    new Lic(27) { Expires = Package.InDays(5), Demo = true }, new Lic(44) { Expires = Package.InDays(-2) },
+                                                    new Lic(48) { Expires = Package.InDays(-5), Demo = true }));
 
                 var texts = ExpiryRows(server).ToDictionary(row => (string)row["LicenseProducts"], row => (string)row["Description"]);
                 Assert.Equal("The product licence expires today.", texts["User: Product 0 V.9"]);
@@ -191,7 +191,7 @@ namespace AtlasLicense.Tests
 
         // ---------------- helpers ----------------
 
-        /// <summary>A host whose users the user repository reads (it keeps the first user manager it finds) and whose culture is German.</summary>
+        /// <summary>A host with the branch its users belong to, and whose culture is German.</summary>
         private static TestHost NewHost()
         {
             var host = new TestHost();
@@ -237,8 +237,6 @@ namespace AtlasLicense.Tests
 
         private static IEnumerable<DataRow> ExpiryRows(ATLicenseServer server) =>
             server.GetLicensesValidInformation().Tables["LicenceValidationInformation"].Rows.Cast<DataRow>();
-
-        private static string InDays(int days) => DateTime.Today.AddDays(days).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
 
         private static void AssertRow(ATLicenseProduct row, bool forUsers, bool demo, DateTime? validUntil, int total, int used)
         {

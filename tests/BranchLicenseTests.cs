@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -100,8 +99,8 @@ namespace AtlasLicense.Tests
             {
                 var inTwoDays = DateTime.Today.AddDays(2);
                 var server = host.Start(Package.WithServer(new Lic(0),
-                                                           new Lic(0) { Demo = true, Expires = Date(DateTime.Today.AddDays(-1)) },
-                                                           new Lic(0) { Demo = true, Expires = Date(inTwoDays) }));
+                                                           new Lic(0) { Demo = true, Expires = Package.Date(DateTime.Today.AddDays(-1)) },
+                                                           new Lic(0) { Demo = true, Expires = Package.Date(inTwoDays) }));
                 var users = new[] { AddUser(host, BranchA, "01"), AddUser(host, BranchA, "02"), AddUser(host, BranchA, "03") };
                 server.ProcessLicenseRequests(Requests(users.Select(user => Request(user, 0)).ToArray()), Requests());
                 Assert.Equal(new[] { 1, 1, 0 }, users.Select(user => server.GetProductCodes(BranchA, user.ObjectGuid).Count));
@@ -112,7 +111,7 @@ namespace AtlasLicense.Tests
                 var branchLicenses = (CALBEREL.Atlas.License.BranchLicenses.BranchLicenses)Field(server, "_branchLicenses");
                 var now = DateTime.Now;
                 var next = ExpiredLicenseController.GetNextExpiredLicenses(now, branchLicenses.Licenses).Single();
-                Assert.Equal(Date(inTwoDays), next.ExpirationDate);
+                Assert.Equal(Package.Date(inTwoDays), next.ExpirationDate);
                 Assert.Equal(inTwoDays.AddDays(1).AddSeconds(-1) - now, ExpiredLicenseController.GetTimeSpanToNextExpirationDate(next, now));
 
                 Func<int> reinitialisations = () => host.ClientConfig.Notifications.Count(n => n.Kind == ATCCSrvNotificationKind.All);
@@ -285,8 +284,6 @@ namespace AtlasLicense.Tests
         /// <summary>The count of XPhone Connect (0) the proxy sent to the branch manager for a branch, -1 when none.</summary>
         private static int Count(Dictionary<ATGuid, Dictionary<int, int>> counts, ATGuid branch) =>
             counts != null && counts.TryGetValue(branch, out var products) && products.TryGetValue(0, out var count) ? count : -1;
-
-        private static string Date(DateTime date) => date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
 
         private static object Field(object owner, string name) =>
             owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);

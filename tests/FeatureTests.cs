@@ -101,7 +101,7 @@ namespace AtlasLicense.Tests
 
         // ---------------- helpers ----------------
 
-        /// <summary>A host whose users the user repository reads (it keeps the first user manager it finds).</summary>
+        /// <summary>A host with the branch its users belong to.</summary>
         private static TestHost NewHost()
         {
             var host = new TestHost();

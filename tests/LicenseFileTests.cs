@@ -110,7 +110,7 @@ namespace AtlasLicense.Tests
             using (var host = new TestHost())
             {
                 var server = host.Start(Package.WithServer(new Lic(21) { Count = 2 }, new Lic(21) { Count = 3 },
-                                                           new Lic(48) { Count = 5, Expires = DateTime.Today.AddDays(-2).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture) }));
+                                                           new Lic(48) { Count = 5, Expires = Package.InDays(-2) }));
 
                 Assert.True(server.IsLicenseInstalled(21));
                 Assert.False(server.IsLicenseInstalled(35));

@@ -52,7 +52,12 @@ namespace AtlasLicense.Tests
         /// <summary>A hardware id that is never this machine's.</summary>
         public const string ForeignHardwareId = "02AAAAA-BBBBB-CCCCC-DDDDD-EEEEE-FFFFF-GG";
 
-        public static string InYears(int years) => DateTime.Today.AddYears(years).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+        /// <summary>A date as licence files write it.</summary>
+        public static string Date(DateTime date) => date.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+
+        public static string InDays(int days) => Date(DateTime.Today.AddDays(days));
+
+        public static string InYears(int years) => Date(DateTime.Today.AddYears(years));
 
         /// <summary>Server (9) and software assurance (41, valid for a year) plus the given licences.</summary>
         public static string WithServer(params Lic[] licenses) =>
