@@ -107,7 +107,7 @@ namespace AtlasLicense.Tests
 
                 // The controller arms its timer for 23:59:59 of the next expiration date (a date of today is still valid
                 // until then), so the licence cannot really expire within a test: check what it computes from the
-                // server's branch licences, then let the armed timer fire now.
+                // server's branch licences, then fire its timer before the licence's date and after it.
                 var branchLicenses = (CALBEREL.Atlas.License.BranchLicenses.BranchLicenses)Field(server, "_branchLicenses");
                 var now = DateTime.Now;
                 var next = ExpiredLicenseController.GetNextExpiredLicenses(now, branchLicenses.Licenses).Single();
@@ -116,10 +116,22 @@ namespace AtlasLicense.Tests
 
                 Func<int> reinitialisations = () => host.ClientConfig.Notifications.Count(n => n.Kind == ATCCSrvNotificationKind.All);
                 Assert.True(WaitFor(() => reinitialisations() == 1));
-                ((Timer)Field(Field(branchLicenses, "_expiredLicenseController"), "_timer")).Change(0, Timeout.Infinite);
+                var controller = (ExpiredLicenseController)Field(branchLicenses, "_expiredLicenseController");
+                var expired = new List<string>();
+                controller.OnNextLicenseExpired += (sender, infos) => expired.Add(infos);
+                var timerProc = typeof(ExpiredLicenseController).GetMethod("TimerProc", BindingFlags.NonPublic | BindingFlags.Instance);
 
+                // fired before the date, as at the timer's 20-day cap: nothing has expired
+                timerProc.Invoke(controller, new object[] { null });
+                Assert.Empty(expired);
+
+                // the date has passed: the fired timer reports the licence and the branch licences leave it out
+                typeof(CALBEREL.Atlas.XML.License.LICXmlProductLicenseBase).GetField("<ExpirationDate>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .SetValue(next, Package.Date(DateTime.Today.AddDays(-1)));
+                timerProc.Invoke(controller, new object[] { null });
+                Assert.Single(expired);
                 Assert.True(WaitFor(() => reinitialisations() == 2));
-                Assert.Equal(new[] { 1, 1, 0 }, users.Select(user => server.GetProductCodes(BranchA, user.ObjectGuid).Count));
+                Assert.Equal(new[] { 1, 0, 0 }, users.Select(user => server.GetProductCodes(BranchA, user.ObjectGuid).Count));
             }
         }
 

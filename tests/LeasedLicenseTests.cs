@@ -150,6 +150,25 @@ namespace AtlasLicense.Tests
             }
         }
 
+        // Releasing a user's expired lease of one product, on another product's request, keeps that user's other leases.
+        [Fact]
+        public void A_request_that_releases_expired_leases_keeps_the_holders_other_leases()
+        {
+            using (var host = new TestHost())
+            {
+                var server = host.Start(Package.WithServer(new Lic(TapiLine) { LeaseTime = 1 }, new Lic(AppLink)));
+                string a = NewUser();
+                Lease(server, TapiLine, a);
+                var aAppLink = Lease(server, AppLink, a);
+
+                Thread.Sleep(1200);
+                Assert.Equal(State.LICENSE_NOT_ALLOCATED, Lease(server, AppLink, NewUser()).LicenseState);
+
+                Assert.Equal(aAppLink.LicenseId, Lease(server, AppLink, a).LicenseId);
+                Assert.Equal(0, UsedCount(server, "TAPI Line"));
+            }
+        }
+
         [Fact]
         public void AppLink_Plus_takes_an_AppLink_pack_beside_it()
         {
@@ -173,6 +192,25 @@ namespace AtlasLicense.Tests
                                                            new Lic(AppLink) { Demo = true, Expires = Package.InYears(1) }));
 
                 Assert.Equal(State.LICENSE_NOT_ALLOCATED, Lease(server, TapiLine, NewUser()).LicenseState);
+                var demo = Lease(server, AppLink, NewUser());
+                Assert.Equal(State.LICENSED, demo.LicenseState);
+                Assert.True(demo.IsDemo);
+            }
+        }
+
+        // Licences are kept in order of product code, so a demo beside a taken product licence of its code is found
+        // also within the second after a refused request, when no release sweep looks at every entry.
+        [Fact]
+        public void A_demo_beside_a_taken_product_licence_of_its_code_is_leased()
+        {
+            using (var host = new TestHost())
+            {
+                var server = host.Start(Package.WithServer(new Lic(TapiLine), new Lic(AppLink),
+                                                           new Lic(AppLink) { Demo = true, Expires = Package.InYears(1) }));
+                Lease(server, TapiLine, NewUser());
+                Assert.Equal(State.LICENSE_NOT_ALLOCATED, Lease(server, TapiLine, NewUser()).LicenseState);
+
+                Assert.False(Lease(server, AppLink, NewUser()).IsDemo);
                 var demo = Lease(server, AppLink, NewUser());
                 Assert.Equal(State.LICENSED, demo.LicenseState);
                 Assert.True(demo.IsDemo);

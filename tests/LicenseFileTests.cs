@@ -110,13 +110,16 @@ namespace AtlasLicense.Tests
             using (var host = new TestHost())
             {
                 var server = host.Start(Package.WithServer(new Lic(21) { Count = 2 }, new Lic(21) { Count = 3 },
-                                                           new Lic(48) { Count = 5, Expires = Package.InDays(-2) }));
+                                                           new Lic(48) { Count = 5, Expires = Package.InDays(-2) },
+                                                           new Lic(45) { Count = 2, Guid = "{45454545-0000-0000-0000-000000000045}" },
+                                                           new Lic(45) { Count = 1, Guid = "{45454545-0000-0000-0000-000000000045}" }));
 
                 Assert.True(server.IsLicenseInstalled(21));
                 Assert.False(server.IsLicenseInstalled(35));
                 var counts = server.GetValidProductCodeToCount();
                 Assert.Equal(5, counts[21]);
                 Assert.False(counts.ContainsKey(48));
+                Assert.Equal(3, counts[45]);
                 Assert.Equal(21, server.GetProductInfo(21, 1, 9).Code);
                 Assert.Null(server.GetProductInfo(35, 1, 9));
             }

@@ -91,7 +91,7 @@ namespace CALBEREL.Atlas.License.LeasedLicense
 
         private bool IsLess()
         {
-            if (!_isFirstAProduct && _isSecondAProduct)
+            if (_firstCode == _secondCode && _firstVersion == _secondVersion && _firstEdition == _secondEdition && !_isFirstAProduct && _isSecondAProduct)
             {
                 return true;
             }

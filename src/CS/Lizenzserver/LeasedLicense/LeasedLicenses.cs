@@ -152,7 +152,7 @@ namespace CALBEREL.Atlas.License.LeasedLicense
                     return LicenseResponse.CreateForNoMoreAvailableLicense(appLinkPlus);
                 }
 
-                LeaseLicenseForUser(areAvailabilityAppLinkPackagesMissing ? appLinkPack1 : appLinkPack1To3);
+                LeaseLicenseForUser(areAvailabilityAppLinkPackagesMissing ? appLinkPack1To3 : appLinkPack1);
                 isLeaseTimeExpired = LicenseEntries.IsLicenseAvailable(appLinkPlus);
                 return ProcessLicenseLeasedForUser(appLinkPlus, isLeaseTimeExpired);
             }
@@ -175,7 +175,7 @@ namespace CALBEREL.Atlas.License.LeasedLicense
                 return LicenseResponse.CreateForNoMoreAvailableLicense(appLinkPlus);
             }
 
-            LeaseLicenseForUser(areAvailabilityAppLinkPackagesMissing ? appLinkPack1 : appLinkPack1To3);
+            LeaseLicenseForUser(areAvailabilityAppLinkPackagesMissing ? appLinkPack1To3 : appLinkPack1);
             leasedLicense = LeaseLicenseForUser(appLinkPlus);
             return LicenseResponse.CreateForLeasedLicense(leasedLicense, LicenseEntries.GetXmlSingleLicense(leasedLicense));
         }

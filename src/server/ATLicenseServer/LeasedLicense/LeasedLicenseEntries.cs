@@ -267,7 +267,7 @@ namespace CALBEREL.Atlas.License.LeasedLicense
                 if (entry.Leased && !entry.IsLicenseExpired() && entry.ValidForUserUntil <= DateTime.Now)
                 {
                     ResetPosForIndexedAcces(entry.ProductInfo.Code);
-                    RemoveReleasedEntriesFromIndexedAccess(entry.UsedBy, request.ProductCode, request.Edition, request.Version);
+                    RemoveReleasedEntriesFromIndexedAccess(entry.UsedBy, entry.ProductInfo.Code, entry.ProductInfo.Edition, entry.ProductInfo.Version);
                     entry.Release();
                 }
                 if (!foundAvailableLicense && IsLicenseAvailable(entry, request))

@@ -150,8 +150,15 @@ namespace CALBEREL.Atlas.License
 
         private void TimerProc(object state)
         {
-            Notify();
+            var nextExpiredLicenses = GetNextExpiredLicenses(DateTime.Now, _productLicenses);
+            if (nextExpiredLicenses != null && GetExpiredLicenseInfos(nextExpiredLicenses) == _expiredLicenseInfos)
+            {
+                // The timer waits at most 20 days: the next licenses have not expired yet, so wait for the rest
+                StartTimer(GetTimeSpanToNextExpirationDate(nextExpiredLicenses.First(), DateTime.Now), nextExpiredLicenses.First());
+                return;
+            }
             StopTimer();
+            Notify();
         }
 
         private void Notify()

@@ -218,7 +218,7 @@ namespace CALBEREL.Atlas.License.LicenseInfo
 
     public bool ContainsLicensesWithOldVersion()
     {
-      var versionsQueriedFromNewServer = GetAllProductLicenseElements().Count(l => int.Parse(l.ProductInfo.Version) < 9);
+      var versionsQueriedFromNewServer = Package.GetAllProductLicenseElements().Count(IsLicenseForOlderServer);
       return versionsQueriedFromNewServer > 0;
     }
     #region accessor

@@ -230,7 +230,7 @@ namespace CALBEREL.Atlas.License
             return _lock.ProcessInReadLock(() =>
             {
                 var productCodeToCount = new Dictionary<int, int>();
-                validLicInfos.ForEach(licInfo =>
+                validLicInfos.GroupBy(licInfo => licInfo.Guid).Select(group => group.First()).ToList().ForEach(licInfo =>
                 {
                     int count = _productLicenseGuidToCount[licInfo.Guid];
                     if (productCodeToCount.ContainsKey(licInfo.Code))
