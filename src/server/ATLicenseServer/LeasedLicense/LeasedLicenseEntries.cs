@@ -266,9 +266,7 @@ namespace CALBEREL.Atlas.License.LeasedLicense
             {
                 if (entry.Leased && !entry.IsLicenseExpired() && entry.ValidForUserUntil <= DateTime.Now)
                 {
-                    ResetPosForIndexedAcces(entry.ProductInfo.Code);
-                    RemoveReleasedEntriesFromIndexedAccess(entry.UsedBy, entry.ProductInfo.Code, entry.ProductInfo.Edition, entry.ProductInfo.Version);
-                    entry.Release();
+                    UpdateIndexedAccessAndReleaseEntry(entry);
                 }
                 if (!foundAvailableLicense && IsLicenseAvailable(entry, request))
                 {
