@@ -68,12 +68,12 @@ namespace CALBEREL.Atlas.License
 
             _productInfoLookUp = new ProductInfoLookUp();
 
-            InitLicenseFileDependendMembers(_licenseInfo.GetLicenses());
+            InitLicenseFileDependentMembers(_licenseInfo.GetLicenses());
 
             _licenseAdminInformation = new LicenseAdminInformation(_productInfoLookUp, _leasedLicenses, _licenseInfo, _branchLicenses);
         }
 
-        private void InitLicenseFileDependendMembers(List<ILICXmlProductLicense> xmlLicenses)
+        private void InitLicenseFileDependentMembers(List<ILICXmlProductLicense> xmlLicenses)
         {
             _leasedLicenses.Init(xmlLicenses);
             _productInfoLookUp.Init(xmlLicenses);
@@ -338,7 +338,7 @@ namespace CALBEREL.Atlas.License
                 
                 return;
             }
-            InitLicenseFileDependendMembers(_licenseInfo.GetLicenses());
+            InitLicenseFileDependentMembers(_licenseInfo.GetLicenses());
         }
 
         public void AddLicensePackage(string fileName, string licenseFileContent)
@@ -372,7 +372,7 @@ namespace CALBEREL.Atlas.License
                 _licenseFileServices.DeleteFile(_licenseInfo.GetCurrentLicenseFilePath());
 
             _licenseInfo.Init(saveFileResult.PathToFile);
-            InitLicenseFileDependendMembers(_licenseInfo.GetLicenses());
+            InitLicenseFileDependentMembers(_licenseInfo.GetLicenses());
         }
 
         public ATLicensePackage GetInstalledLicensePackage()

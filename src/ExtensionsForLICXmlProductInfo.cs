@@ -7,12 +7,12 @@ namespace CALBEREL.Atlas.License
         public static string GetName(this LICXmlProductInfo xmlProductInfo)
         {
             var productCode = int.Parse(xmlProductInfo.Code);
-            ATProductCode parse = ATProductCode.Parse(productCode);
-            if (parse.Code == -1)
+            ATProductCode atProductCode = ATProductCode.Parse(productCode);
+            if (atProductCode.Code == -1)
             {
                 return xmlProductInfo.Description;
             }
-            return parse.Name;
+            return atProductCode.Name;
         }
 
         public static ATLicenseProductInfo ToLicenseProductInfo(this LICXmlProductInfo xmlProductInfo)

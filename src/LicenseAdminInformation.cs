@@ -84,7 +84,7 @@ namespace CALBEREL.Atlas.License
                         .ToList();
                     //all licenses for this product should have the same expiration date, else we have to decrease the counter 
                     //for each license that he can use.
-                    bool allLicensesHaveSameExpirationDate =
+                    bool noLicenseHasExpirationDate =
                         productLicenses.TrueForAll(l => !l.GetValidUntil().HasValue);
                     var productEditionGroups = productLicenses
                         .Where(l => Int32.Parse(l.ProductInfo.Code) == info.Code)
@@ -95,7 +95,7 @@ namespace CALBEREL.Atlas.License
                     //license file
                     bool multipleLicenses = productEditionGroups.Count() > 1;
                     
-                    bool differentDates = false;
+                    bool allLicensesShareOneExpirationDate = false;
                     //due to basic design of Atlas Service all licenses must have the same expiration date, so
                     //we only have to add an filter here if all licenses have an expiration date.
                     if (allLicenses.TrueForAll(l => l.GetValidUntil().HasValue))
@@ -105,13 +105,13 @@ namespace CALBEREL.Atlas.License
                         //Exactly one unique expiration date should exist for all types of licenses
                         if (amountOfDifferentDates == 1)
                         {
-                            differentDates = true;
+                            allLicensesShareOneExpirationDate = true;
                         }
 
                     }
                     //No differentiated license dates exist ==> we can decrease the global count entered for this license
                     //(branchLicenseUsedCount)
-                    bool decreaseCounter = allLicensesHaveSameExpirationDate || differentDates;
+                    bool decreaseCounter = noLicenseHasExpirationDate || allLicensesShareOneExpirationDate;
                     if (multipleLicenses)
                     {
                         decreaseCounter = false;
@@ -184,8 +184,8 @@ namespace CALBEREL.Atlas.License
                 return productLicenseInfo.Description;
             }
             var validUntilAsString = productLicenseInfo.ValidUntil.Value.ToString("d", CultureInfo.CurrentCulture.GetCultureByUserLanguageManager());
-            var productName = productLicenseInfo.IsDemo ? ResX.Ids_DemoLanguageInfo(validUntilAsString) : ResX.Ids_ProductLanguageInfo(validUntilAsString);
-            return $"{productLicenseInfo.Description} {productName}";
+            var validUntilText = productLicenseInfo.IsDemo ? ResX.Ids_DemoLanguageInfo(validUntilAsString) : ResX.Ids_ProductLanguageInfo(validUntilAsString);
+            return $"{productLicenseInfo.Description} {validUntilText}";
         }
 
         private void Log(List<ATLicenseProduct> licenseInfos)
@@ -265,9 +265,9 @@ namespace CALBEREL.Atlas.License
 
         private IEnumerable<ATUserLicenseListEntry> GetUsedBranchLicensesForSpecificOwner(string licenseOwnerToSearch)
         {
-            var productCodesToUserIdsForAllUserLicenses = _branchLicenseInformations.GetProductsFromUser(licenseOwnerToSearch);
+            var userIdsToProductCodes = _branchLicenseInformations.GetProductsFromUser(licenseOwnerToSearch);
             var listEntries = new List<ATUserLicenseListEntry>();
-            foreach (var user in productCodesToUserIdsForAllUserLicenses)
+            foreach (var user in userIdsToProductCodes)
             {
                 var userId = user.Key;
                 var userLicenseCodes = user.Value.Where(IsProductToShowInOverviewUserAndLines);
@@ -307,9 +307,9 @@ namespace CALBEREL.Atlas.License
         private IEnumerable<ATUserLicenseListEntry> GetUsedBranchLicensesForSpecificProductAndSpecificOwner(ATGuid productId, string licenseOwnerToSearch)
         {
             var atProductCode = _productInfoLookUp.GetProductCode(productId);
-            var productCodesToUserIdsForAllUserLicenses = _branchLicenseInformations.GetProductsFromUser(licenseOwnerToSearch);
+            var userIdsToProductCodes = _branchLicenseInformations.GetProductsFromUser(licenseOwnerToSearch);
             var entries = new List<ATUserLicenseListEntry>();
-            foreach (var user in productCodesToUserIdsForAllUserLicenses)
+            foreach (var user in userIdsToProductCodes)
             {
                 var userId = user.Key;
                 var userLicenses = user.Value;
@@ -323,10 +323,10 @@ namespace CALBEREL.Atlas.License
         private IEnumerable<ATUserLicenseListEntry> GetAllUsedBranchLicenses()
         {
             var entries = new List<ATUserLicenseListEntry>();
-            var productCodesToUserIdsForAllUserLicenses = _branchLicenseInformations.GetAllUserIdsToProductCodes();
-            foreach (var userId in productCodesToUserIdsForAllUserLicenses.Keys)
+            var userIdsToProductCodes = _branchLicenseInformations.GetAllUserIdsToProductCodes();
+            foreach (var userId in userIdsToProductCodes.Keys)
             {
-                var productCodes = productCodesToUserIdsForAllUserLicenses[userId].Where(IsProductToShowInOverviewUserAndLines);
+                var productCodes = userIdsToProductCodes[userId].Where(IsProductToShowInOverviewUserAndLines);
                 entries.AddRange(productCodes.Select(productCode =>CreateUserLicenseListEntry(userId, productCode)));
             }
             return entries;
@@ -336,11 +336,11 @@ namespace CALBEREL.Atlas.License
         {
             var dummyGuid = ATGuid.NewGuid();
 
-            var configGroupId = UserRepository.GetConfigGroupPath(userId.ToString());
+            var configGroupPath = UserRepository.GetConfigGroupPath(userId.ToString());
             var department = UserRepository.GetDepartment(userId.ToString());
             var productName = ATProductCode.Parse(productCode).Name;
             
-            return new ATUserLicenseListEntry(dummyGuid, configGroupId, department, productName, GetValidUntil(_validUntilIsNotAvailableInBranchLicenses));
+            return new ATUserLicenseListEntry(dummyGuid, configGroupPath, department, productName, GetValidUntil(_validUntilIsNotAvailableInBranchLicenses));
         }
 
         private DateTime GetValidUntil(DateTime? validUntil)
@@ -584,9 +584,9 @@ namespace CALBEREL.Atlas.License
             _validInformations.Tables["LicenceValidationInformation"].Rows.Add(newRow);
         }
 
-        private string GetProductWithTypeAndVersion(ILICXmlProductLicense demoLicense)
+        private string GetProductWithTypeAndVersion(ILICXmlProductLicense license)
         {
-            return $"{(demoLicense.LicenseForUsers ? "User" : "Server")}: {demoLicense.Description} V.{demoLicense.Version}";
+            return $"{(license.LicenseForUsers ? "User" : "Server")}: {license.Description} V.{license.Version}";
         }
 
         private static string GetDescriptionWithExpirationInfo(ILICXmlProductLicense license, int validity)

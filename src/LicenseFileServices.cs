@@ -118,39 +118,39 @@ namespace CALBEREL.Atlas.License
 
         public SaveFileResult SaveFile(string fileName, string fileContent)
         {
-            var pathToLicenseFile = GetPathToLicenseFileDirectory();
+            var pathToLicenseFileDirectory = GetPathToLicenseFileDirectory();
 
             try
             {
-                CreateLicenseFileDirectory(pathToLicenseFile);
-                var pathToTempFile = GetPathToTempFile(pathToLicenseFile, fileName);
+                CreateLicenseFileDirectory(pathToLicenseFileDirectory);
+                var pathToTempFile = GetPathToTempFile(pathToLicenseFileDirectory, fileName);
                 CreateAndSaveFile(pathToTempFile, fileContent);
-                var pathWithFileName = GetPathWithFileName(pathToLicenseFile, fileName);
+                var pathWithFileName = GetPathWithFileName(pathToLicenseFileDirectory, fileName);
 
                 return SaveFileResult.CreateSucceeded(pathWithFileName, pathToTempFile);
             }
             catch (Exception exception)
             {
-                LicenseLogService.LOG_ERROR("LICLicenseServer.AddLicensePackage", "ids_CantStoreLicensePackage", new object[] { fileName, pathToLicenseFile, exception });
-                return SaveFileResult.CreateFailed(ResX.Ids_CantStoreLicensePackageObj(fileName, pathToLicenseFile, exception));
+                LicenseLogService.LOG_ERROR("LICLicenseServer.AddLicensePackage", "ids_CantStoreLicensePackage", new object[] { fileName, pathToLicenseFileDirectory, exception });
+                return SaveFileResult.CreateFailed(ResX.Ids_CantStoreLicensePackageObj(fileName, pathToLicenseFileDirectory, exception));
             }
         }
 
-        private void CreateLicenseFileDirectory(string pathToLicenseFile)
+        private void CreateLicenseFileDirectory(string pathToLicenseFileDirectory)
         {
-            if (!Directory.Exists(pathToLicenseFile))
+            if (!Directory.Exists(pathToLicenseFileDirectory))
             {
-                Directory.CreateDirectory(pathToLicenseFile);
+                Directory.CreateDirectory(pathToLicenseFileDirectory);
             }
         }
 
-        private string GetPathToTempFile(string pathToLicenseFile, string origFileName)
+        private string GetPathToTempFile(string pathToLicenseFileDirectory, string origFileName)
         {
-            var oirginalFileName = origFileName.Substring(0, origFileName.Length - 4);
-            var fileNameWithoutEXT = oirginalFileName + DateTime.Now.ToString("_MM_dd_yy_H_mm_ss");
-            var tempFileName = fileNameWithoutEXT + ".xml";
+            var fileNameWithoutExtension = origFileName.Substring(0, origFileName.Length - 4);
+            var tempFileNameWithoutExtension = fileNameWithoutExtension + DateTime.Now.ToString("_MM_dd_yy_H_mm_ss");
+            var tempFileName = tempFileNameWithoutExtension + ".xml";
 
-            return CombineWithinDirectory(pathToLicenseFile, tempFileName);
+            return CombineWithinDirectory(pathToLicenseFileDirectory, tempFileName);
         }
 
         private string GetPathWithFileName(string pathToLicenseFiles, string fileName)

@@ -228,9 +228,9 @@ namespace CALBEREL.Atlas.License
 
         private static bool AreRequestsForOneLogMsgProcessed(int pageCounter)
         {
-            const int MAX_LINE_SYMBOLS = 10;
+            const int MAX_REQUESTS_PER_LOG_MESSAGE = 10;
 
-            return pageCounter >= MAX_LINE_SYMBOLS;
+            return pageCounter >= MAX_REQUESTS_PER_LOG_MESSAGE;
         }
 
         private static void WriteLogMsg(string logSource, StringBuilder message)

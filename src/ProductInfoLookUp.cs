@@ -99,13 +99,13 @@ namespace CALBEREL.Atlas.License
 
         private bool IsAppLinkInside(LICXmlProductInfo productInfo)
         {
-            return IsSpecficAppLinkEdition(productInfo, ATProductCode.AppLinkEditions.Inside);
+            return IsSpecificAppLinkEdition(productInfo, ATProductCode.AppLinkEditions.Inside);
         }
         private bool IsAppLinkPlus(LICXmlProductInfo productInfo)
         {
-            return IsSpecficAppLinkEdition(productInfo, ATProductCode.AppLinkEditions.Plus);
+            return IsSpecificAppLinkEdition(productInfo, ATProductCode.AppLinkEditions.Plus);
         }
-        private bool IsSpecficAppLinkEdition(LICXmlProductInfo productInfo, ATProductCode.AppLinkEditions editionToCheck)
+        private bool IsSpecificAppLinkEdition(LICXmlProductInfo productInfo, ATProductCode.AppLinkEditions editionToCheck)
         {
             int productCode = -1;
             int edition = -1;

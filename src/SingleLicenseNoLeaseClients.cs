@@ -149,7 +149,7 @@ namespace CALBEREL.Atlas.License
                 return new List<int>();
             }
 
-            public IEnumerable<int> GetIndexsToRemove(ATGuid userId, int productCode)
+            public IEnumerable<int> GetIndexesToRemove(ATGuid userId, int productCode)
             {
                 if (_userIdsToProductsToReferenceIndexToDelete[userId].ContainsKey(productCode))
                 {
@@ -252,8 +252,8 @@ namespace CALBEREL.Atlas.License
 
         internal void RemoveUnavailableWeakReferences()
         {
-            ReferencesToRemove datatToRemove = GetDataToRemoveGcCollectedReferences();
-            RemoveGcCollectedReferences(datatToRemove);
+            ReferencesToRemove referencesToRemove = GetDataToRemoveGcCollectedReferences();
+            RemoveGcCollectedReferences(referencesToRemove);
         }
 
         private ReferencesToRemove GetDataToRemoveGcCollectedReferences()
@@ -297,12 +297,12 @@ namespace CALBEREL.Atlas.License
                 IEnumerable<int> productCodes = dataToRemoveReferences.GetProductCodesFromUser(userId);
                 foreach (int productCode in productCodes)
                 {
-                    List<int> indexToRemove = dataToRemoveReferences.GetIndexsToRemove(userId, productCode).ToList();
-                    for (int pos = GetPosFromLastEntry(indexToRemove); pos >= 0; pos--)
+                    List<int> indexesToRemove = dataToRemoveReferences.GetIndexesToRemove(userId, productCode).ToList();
+                    for (int pos = GetPosFromLastEntry(indexesToRemove); pos >= 0; pos--)
                     {
                         lock (_sync)
                         {
-                            int index = indexToRemove[pos];
+                            int index = indexesToRemove[pos];
                             RemoveGcCollectedReference(userId, productCode, index);
 
                             if (HasUserNoMoreReferencesForProduct(userId, productCode))
@@ -331,12 +331,12 @@ namespace CALBEREL.Atlas.License
             return !_userIdToClientReferences.ContainsKey(userId);
         }
 
-        private static int GetPosFromLastEntry(IEnumerable<int> indexsToRemove)
+        private static int GetPosFromLastEntry(IEnumerable<int> indexesToRemove)
         {
             // last entry in list is highest index
             // from highest to lowest index prevents corrupt entries because of changes in list caused by RemoveGcCollectedReference.
 
-            return indexsToRemove.Count() - 1;
+            return indexesToRemove.Count() - 1;
         }
 
         private void RemoveGcCollectedReference(ATGuid userId, int productCode, int indexToRemove)

@@ -164,32 +164,32 @@ namespace CALBEREL.Atlas.License.ATSingleLicenseClientBuilder
     /// <exception cref="InvalidDataException"></exception>
     protected IATLicense CreateProductLicense()
     {
-      LICXmlProductLicense prodLIcense = Response.XmlSingleLicense.License as LICXmlProductLicense;
-      if (prodLIcense != null)
+      LICXmlProductLicense productLicense = Response.XmlSingleLicense.License as LICXmlProductLicense;
+      if (productLicense != null)
       {
-        return new ATProductLicense( prodLIcense.Guid, 
-                                     prodLIcense.SerialNumber, 
-                                     prodLIcense.Description, 
-                                     prodLIcense.ProductInfo.ToLicenseProductInfo(), 
-                                     prodLIcense.LeaseTime, 
-                                     prodLIcense.LicenseCount, 
-                                     prodLIcense.LicenseForUsers, 
-                                     prodLIcense.ProductSpecificInformations, 
-                                     prodLIcense.SupplyChannel );
+        return new ATProductLicense( productLicense.Guid, 
+                                     productLicense.SerialNumber, 
+                                     productLicense.Description, 
+                                     productLicense.ProductInfo.ToLicenseProductInfo(), 
+                                     productLicense.LeaseTime, 
+                                     productLicense.LicenseCount, 
+                                     productLicense.LicenseForUsers, 
+                                     productLicense.ProductSpecificInformations, 
+                                     productLicense.SupplyChannel );
       }
         
-      LICXmlProductUpdateLicense upgradeLicense = Response.XmlSingleLicense.License as LICXmlProductUpdateLicense;
-      if (upgradeLicense != null)
+      LICXmlProductUpdateLicense updateLicense = Response.XmlSingleLicense.License as LICXmlProductUpdateLicense;
+      if (updateLicense != null)
       {
-        return new ATProductLicense( upgradeLicense.Guid,
-                                     upgradeLicense.SerialNumber,
-                                     upgradeLicense.Description,
-                                     upgradeLicense.ProductInfo.ToLicenseProductInfo(),
-                                     upgradeLicense.LeaseTime,
-                                     upgradeLicense.LicenseCount,
-                                     upgradeLicense.LicenseForUsers,
-                                     upgradeLicense.ProductSpecificInformations,
-                                     upgradeLicense.SupplyChannel );
+        return new ATProductLicense( updateLicense.Guid,
+                                     updateLicense.SerialNumber,
+                                     updateLicense.Description,
+                                     updateLicense.ProductInfo.ToLicenseProductInfo(),
+                                     updateLicense.LeaseTime,
+                                     updateLicense.LicenseCount,
+                                     updateLicense.LicenseForUsers,
+                                     updateLicense.ProductSpecificInformations,
+                                     updateLicense.SupplyChannel );
       }
       throw new InvalidDataException( "Response.XmlSingleLicense.License is not of type 'LICXmlProductLicense' or 'LICXmlProductUpdateLicense'"  );
     }

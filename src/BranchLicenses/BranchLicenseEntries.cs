@@ -165,15 +165,15 @@ namespace CALBEREL.Atlas.License.BranchLicenses
         private void TrimContingent(ATLicenseContingent contingentConfig)
         {
             Dictionary<int, int> remainingLicenses = GetProductCodesToTrim(contingentConfig);
-            List<int> remaningProducts = remainingLicenses.Keys.ToList();
-            foreach (var remProd in remaningProducts)
+            List<int> remainingProducts = remainingLicenses.Keys.ToList();
+            foreach (var remProd in remainingProducts)
             {
                 List<ATGuid> branchIds = contingentConfig.GetBranchIdsByProductOrderedByAge(remProd);
                 foreach(var branchId in branchIds)
                 {
                     int count = contingentConfig.Configuration[branchId][remProd];
-                    int remNode = remainingLicenses[remProd];
-                    int newCount = count - remNode;
+                    int remainingCount = remainingLicenses[remProd];
+                    int newCount = count - remainingCount;
                     if (newCount >= 0)
                     {
                         contingentConfig.Configuration[branchId][remProd] = newCount;
@@ -196,17 +196,17 @@ namespace CALBEREL.Atlas.License.BranchLicenses
             Dictionary<int, int> remainingLicenses = new Dictionary<int, int>();
             foreach (var pair in productToCountFromContingent)
             {
-                int contingenetProductCode = pair.Key;
+                int contingentProductCode = pair.Key;
                 int contingentProductCount = pair.Value;
-                if (IsProductMissingInLicensePackage(productToCountFromLicensePackage, contingenetProductCode))
+                if (IsProductMissingInLicensePackage(productToCountFromLicensePackage, contingentProductCode))
                 {
-                    remainingLicenses.Add(contingenetProductCode, contingentProductCount);
+                    remainingLicenses.Add(contingentProductCode, contingentProductCount);
                     continue;
                 }
-                if (IsCountInPackageLessThanInContingent(productToCountFromLicensePackage, contingenetProductCode, contingentProductCount))
+                if (IsCountInPackageLessThanInContingent(productToCountFromLicensePackage, contingentProductCode, contingentProductCount))
                 {
-                    var diff = contingentProductCount - productToCountFromLicensePackage[contingenetProductCode];
-                    remainingLicenses.Add(contingenetProductCode, diff);
+                    var diff = contingentProductCount - productToCountFromLicensePackage[contingentProductCode];
+                    remainingLicenses.Add(contingentProductCode, diff);
                 }
             }
             return remainingLicenses;
@@ -446,7 +446,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
             return requests;
         }
 
-        private Dictionary<ATGuid, ATLicenseUserConfigRequestData> CreateMapUserIdToUserConfigRequest(ATGuid branchId, ATGuid origianlBranchId, IEnumerable<int> productCodes)
+        private Dictionary<ATGuid, ATLicenseUserConfigRequestData> CreateMapUserIdToUserConfigRequest(ATGuid branchId, ATGuid originalBranchId, IEnumerable<int> productCodes)
         {
             var userToUserConfigRequest = new Dictionary<ATGuid, ATLicenseUserConfigRequestData>();
             foreach (var prodCode in productCodes)
@@ -463,7 +463,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
                     }
                     else
                     {
-                        var request = CreateUserConfigReqeuest(origianlBranchId, userId, userTimeStamp, new List<int>() {prodCode});
+                        var request = CreateUserConfigRequest(originalBranchId, userId, userTimeStamp, new List<int>() {prodCode});
                         userToUserConfigRequest.Add(userId, request);
                     }
                 }
@@ -559,13 +559,13 @@ namespace CALBEREL.Atlas.License.BranchLicenses
             }
             else
             {
-                requests.Add(CreateUserConfigReqeuest(branchId, userId, userTimeStamp, new List<int>() { productCode }));
+                requests.Add(CreateUserConfigRequest(branchId, userId, userTimeStamp, new List<int>() { productCode }));
             }
         }
 
-        private ATLicenseUserConfigRequestData CreateUserConfigReqeuest(ATGuid branchId, ATGuid userId, string userTimeStamp, List<int> notAllocatedProducts)
+        private ATLicenseUserConfigRequestData CreateUserConfigRequest(ATGuid branchId, ATGuid userId, string userTimeStamp, List<int> productCodes)
         {
-            return new ATLicenseUserConfigRequestData(notAllocatedProducts, branchId, userId, userTimeStamp);
+            return new ATLicenseUserConfigRequestData(productCodes, branchId, userId, userTimeStamp);
         }
 
         public ATGuid GetBranchIdDependingOnEnabledContingent(ATGuid branchId)
@@ -802,16 +802,16 @@ namespace CALBEREL.Atlas.License.BranchLicenses
 
         public List<BranchScaleChangedData> GetBranchesWithReducedContingent(ATLicenseContingent newContingent)
         {
-            Func<int, int, int, bool> compareNewCountToCurrentCount = (newProductCount, originalProductCount, notUsedCurrentProductCount) => newProductCount < originalProductCount;
+            Func<int, int, int, bool> compareNewCountToOriginalCount = (newProductCount, originalProductCount, notUsedCurrentProductCount) => newProductCount < originalProductCount;
             Func<int, int, int> getNewProductCount = (newProductCount, originalProductCount) => newProductCount > originalProductCount ? originalProductCount : newProductCount;
-            return GetBranchesByComparingProductCount(newContingent, compareNewCountToCurrentCount, getNewProductCount);
+            return GetBranchesByComparingProductCount(newContingent, compareNewCountToOriginalCount, getNewProductCount);
         }
 
         public List<BranchScaleChangedData> GetBranchesWithIncreasedContingent(ATLicenseContingent newContingent)
         {
-            Func<int, int, int, bool> compareNewCountToCurrentCount = (newProductCount, originalProductCount, notUsedCurrentProductCount) => newProductCount > originalProductCount;
+            Func<int, int, int, bool> compareNewCountToOriginalCount = (newProductCount, originalProductCount, notUsedCurrentProductCount) => newProductCount > originalProductCount;
             Func<int, int, int> getNewProductCount = (newProductCount, originalProductCount) => newProductCount < originalProductCount ? originalProductCount : newProductCount;
-            return GetBranchesByComparingProductCount(newContingent, compareNewCountToCurrentCount, getNewProductCount);
+            return GetBranchesByComparingProductCount(newContingent, compareNewCountToOriginalCount, getNewProductCount);
         }
 
         private List<BranchScaleChangedData> GetBranchesByComparingProductCount(ATLicenseContingent newContingent, Func<int, int, int, bool> isProcessProduct, Func<int, int, int> getNewProductCount)

@@ -190,8 +190,8 @@ namespace CALBEREL.Atlas.License.BranchLicenses
             LicenseLogService.LOG_DEBUGHIGH(() => GetLogSource("EnableContingent"),
                 () => "Contingent is currently disabled => do enable contingent - START");
             
-            bool contingentWasDisabled = _branchLicenseEntries.IsAnyLicenseAllocated();
-            if (contingentWasDisabled)
+            bool isAnyLicenseAllocated = _branchLicenseEntries.IsAnyLicenseAllocated();
+            if (isAnyLicenseAllocated)
             {
                 List<ATGuid> branchIds = newContingentConfig.GetBranchIds();
                 List<ATLicenseUserConfigRequestData> allocateRequests = CreateAllocateRequests(branchIds);
@@ -201,7 +201,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
             _branchLicenseEntries.EnableContingent(newContingentConfig);
             _proxyGeneralSettingsManager.WriteEnableContingentStateToDbAsync(true);
             
-            if (contingentWasDisabled)
+            if (isAnyLicenseAllocated)
             {
                 AllocateLicenseResult result = _branchLicenseEntries.AllocateLicensesAndRemoveFromPendings(_pendingLicenseRequests);
                 _pendingLicenseRequests.RefreshCacheGroupsWithLicenseErrors();
@@ -294,9 +294,9 @@ namespace CALBEREL.Atlas.License.BranchLicenses
             if (result.BranchScaleWasChanged)
             {
                 _pendingLicenseRequests.AddRequests(result.NotAllocated);
-                AllocateLicenseResult notAllocatableWithLicenseErrors = _branchLicenseEntries.AllocateLicensesAndRemoveFromPendings(_pendingLicenseRequests);
+                AllocateLicenseResult allocateResult = _branchLicenseEntries.AllocateLicensesAndRemoveFromPendings(_pendingLicenseRequests);
                 _pendingLicenseRequests.RefreshCacheGroupsWithLicenseErrors();
-                _noLeaseClients.Notify(notAllocatableWithLicenseErrors.Allocated, notAllocatableWithLicenseErrors.NotAllocated);
+                _noLeaseClients.Notify(allocateResult.Allocated, allocateResult.NotAllocated);
                 _proxyClientConfigManager.NotifyClientsThatLicensesChangedByBranchIdAsync(branchId);
             }
         }

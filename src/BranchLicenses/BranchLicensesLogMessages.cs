@@ -57,10 +57,10 @@ namespace CALBEREL.Atlas.License.BranchLicenses
             contingentBuilder.AppendLine();
             contingentBuilder.AppendLine("--------------------");
 
-            foreach (KeyValuePair<int, int> singleContigent in contingent)
+            foreach (KeyValuePair<int, int> singleContingent in contingent)
             {
-                int productCode = singleContigent.Key;
-                int count = singleContigent.Value;
+                int productCode = singleContingent.Key;
+                int count = singleContingent.Value;
 
                 contingentBuilder.AppendFormat("Product: '{0}' - Count: '{1}'", GetProductName(productCode), count);
                 contingentBuilder.AppendLine();
@@ -83,27 +83,27 @@ namespace CALBEREL.Atlas.License.BranchLicenses
             sb.AppendFormat("Count of Branches: '{0}'", branchIds.Count);
 
             // Temporaere Liste, um pro Branch die Inhalte abzulegen.
-            Dictionary<int, int> branchContigent = new Dictionary<int, int>();
+            Dictionary<int, int> branchContingent = new Dictionary<int, int>();
 
             foreach (ATGuid singleBranch in branchIds)
             {
-                branchContigent.Clear();
+                branchContingent.Clear();
 
                 List<int> productCodes = contingentConfig.GetProductCodes(singleBranch);
                 foreach (int productCode in productCodes)
                 {
                     int count = contingentConfig.GetProductCount(singleBranch, productCode);
-                    branchContigent.Add(productCode, count);
+                    branchContingent.Add(productCode, count);
                 }
 
                 sb.AppendLine("----------------------");
                 sb.AppendFormat("Branch: '{0}'", singleBranch);
                 sb.AppendLine();
 
-                foreach (KeyValuePair<int, int> singleContigent in branchContigent)
+                foreach (KeyValuePair<int, int> singleContingent in branchContingent)
                 {
-                    int productCode = singleContigent.Key;
-                    int count = singleContigent.Value;
+                    int productCode = singleContingent.Key;
+                    int count = singleContingent.Value;
 
                     sb.AppendFormat("Product: '{0}' - Count: '{1}'", GetProductName(productCode), count);
                     sb.AppendLine();

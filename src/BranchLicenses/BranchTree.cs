@@ -11,20 +11,20 @@ namespace CALBEREL.Atlas.License.BranchLicenses
         private const string LogSource                    = "ATLicenseServer - BranchTree";
         private readonly ProxyUserManager                _proxyUserManager;
         internal readonly ATGuid                         NoContingentBranchId = new ATGuid("{00000000-1111-2222-3333-444444444444}");
-        internal readonly Dictionary<ATGuid, Dictionary<int, Dictionary<ATGuid, string>>> _branchtTreeForPerformantUserCheck;
+        internal readonly Dictionary<ATGuid, Dictionary<int, Dictionary<ATGuid, string>>> _branchTreeForPerformantUserCheck;
 
 
         public BranchTree()
         {
             _proxyUserManager = new ProxyUserManager();
 
-            _branchtTreeForPerformantUserCheck = new Dictionary<ATGuid, Dictionary<int, Dictionary<ATGuid, string>>>();
+            _branchTreeForPerformantUserCheck = new Dictionary<ATGuid, Dictionary<int, Dictionary<ATGuid, string>>>();
         }
         
         public void BuildBranchTreeWithoutContingent()
         {
             Clear();
-            _branchtTreeForPerformantUserCheck.Clear();
+            _branchTreeForPerformantUserCheck.Clear();
 
             Dictionary<int, SortedList<string, ATGuid>> codes = new Dictionary<int, SortedList<string, ATGuid>>();
             ATProductCode.GetBranchCodes().ForEach(code => codes.Add(code, new SortedList<string, ATGuid>()));
@@ -34,7 +34,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
         public void AddBranch(ATGuid branchId, Dictionary<int, SortedList<string, ATGuid>> codeEntries)
         {
             Add(branchId, codeEntries);
-            _branchtTreeForPerformantUserCheck.Add(branchId, ConvertForPerformantUserCheck(codeEntries));
+            _branchTreeForPerformantUserCheck.Add(branchId, ConvertForPerformantUserCheck(codeEntries));
         }
 
         private Dictionary<int, Dictionary<ATGuid, string>> ConvertForPerformantUserCheck(Dictionary<int, SortedList<string, ATGuid>> codeEntries)
@@ -92,7 +92,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
         public void RemoveUser(ATGuid branchId, int productCode, string userTimeStamp)
         {
             ATGuid userId = this[branchId][productCode][userTimeStamp];
-            _branchtTreeForPerformantUserCheck[branchId][productCode].Remove(userId);
+            _branchTreeForPerformantUserCheck[branchId][productCode].Remove(userId);
             this[branchId][productCode].Remove(userTimeStamp);
         }
 
@@ -103,9 +103,9 @@ namespace CALBEREL.Atlas.License.BranchLicenses
 
         public void Allocate(ATGuid branchId, int productCode, string userTimeStamp, ATGuid userId)
         {
-            if (!_branchtTreeForPerformantUserCheck[branchId][productCode].ContainsKey(userId))
+            if (!_branchTreeForPerformantUserCheck[branchId][productCode].ContainsKey(userId))
             {
-                _branchtTreeForPerformantUserCheck[branchId][productCode].Add(userId, userTimeStamp);
+                _branchTreeForPerformantUserCheck[branchId][productCode].Add(userId, userTimeStamp);
             }
             this[branchId][productCode].Add(userTimeStamp, userId);
         }
@@ -121,7 +121,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
             if (!IsUserMissing(branchId, productCode, userTimeStamp))
             {
                 ATGuid userId = this[branchId][productCode][userTimeStamp];
-                _branchtTreeForPerformantUserCheck[branchId][productCode].Remove(userId);
+                _branchTreeForPerformantUserCheck[branchId][productCode].Remove(userId);
             }
 
             this[branchId][productCode]
@@ -131,18 +131,18 @@ namespace CALBEREL.Atlas.License.BranchLicenses
         public new void Remove(ATGuid branchId)
         {
             base.Remove(branchId);
-            _branchtTreeForPerformantUserCheck.Remove(branchId);
+            _branchTreeForPerformantUserCheck.Remove(branchId);
         }
 
         public new void Clear()
         {
             base.Clear();
-            _branchtTreeForPerformantUserCheck.Clear();
+            _branchTreeForPerformantUserCheck.Clear();
         }
 
         public bool ContainsUser(ATGuid branchId, int productCode, ATGuid userId)
         {
-            return _branchtTreeForPerformantUserCheck[branchId][productCode].ContainsKey(userId);
+            return _branchTreeForPerformantUserCheck[branchId][productCode].ContainsKey(userId);
         }
 
         public bool UserHasLicense(ATGuid branchId, int productCode, string userTimeStamp)
@@ -200,9 +200,9 @@ namespace CALBEREL.Atlas.License.BranchLicenses
         {
             HashSet<ATGuid> userIds = new HashSet<ATGuid>();
             
-            foreach (KeyValuePair<string, ATGuid> userTimeStamp in this[branchId][productCode])
+            foreach (KeyValuePair<string, ATGuid> user in this[branchId][productCode])
             {
-                userIds.Add(userTimeStamp.Value);
+                userIds.Add(user.Value);
             }
 
             return userIds;

@@ -16,19 +16,19 @@ namespace CALBEREL.Atlas.License.Extensions
                     copyPerBranch.Add(branch, new Dictionary<int, SortedList<string, ATGuid>>());
                 }
 
-                var typeKeys = source[branch].Keys;
-                foreach (var typeKey in typeKeys)
+                var productCodes = source[branch].Keys;
+                foreach (var productCode in productCodes)
                 {
-                    if (!copyPerBranch[branch].ContainsKey(typeKey))
+                    if (!copyPerBranch[branch].ContainsKey(productCode))
                     {
-                        copyPerBranch[branch].Add(typeKey, new SortedList<string, ATGuid>());
+                        copyPerBranch[branch].Add(productCode, new SortedList<string, ATGuid>());
                     }
 
-                    foreach (var itemKvp in source[branch][typeKey])
+                    foreach (var itemKvp in source[branch][productCode])
                     {
-                        if (!copyPerBranch[branch][typeKey].ContainsKey(itemKvp.Key))
+                        if (!copyPerBranch[branch][productCode].ContainsKey(itemKvp.Key))
                         {
-                            copyPerBranch[branch][typeKey].Add(itemKvp.Key, itemKvp.Value);
+                            copyPerBranch[branch][productCode].Add(itemKvp.Key, itemKvp.Value);
                         }
                     }
                 }

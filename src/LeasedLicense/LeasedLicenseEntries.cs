@@ -209,17 +209,17 @@ namespace CALBEREL.Atlas.License.LeasedLicense
                                                xmlProductLicense is LICXmlProductDemoLicense);
         }
 
-        private LICXmlSingleLicense CreateXmlSingleLicense(ATGuid licenseEntryId, ILICXmlProductLicense xmlProductInfo, int licenseCounter)
+        private LICXmlSingleLicense CreateXmlSingleLicense(ATGuid licenseEntryId, ILICXmlProductLicense xmlProductLicense, int licenseCounter)
         {
-            return new LICXmlSingleLicense(licenseEntryId, licenseCounter, xmlProductInfo);
+            return new LICXmlSingleLicense(licenseEntryId, licenseCounter, xmlProductLicense);
         }
 
         public void TransferLeaseTime(IEnumerable<LeasedLicenseEntry> licencesToTransfer)
         {
             foreach (LeasedLicenseEntry licenseEntryToTransfer in licencesToTransfer)
             {
-                int num = this.GetOffset(licenseEntryToTransfer.ProductInfo);
-                for (int i = num; i < Count; i++)
+                int offset = this.GetOffset(licenseEntryToTransfer.ProductInfo);
+                for (int i = offset; i < Count; i++)
                 {
                     if (this[i].ProductInfo.Equals(licenseEntryToTransfer.ProductInfo) && string.IsNullOrEmpty(this[i].UsedBy))
                     {
@@ -308,7 +308,7 @@ namespace CALBEREL.Atlas.License.LeasedLicense
             return false;
         }
 
-        private void ResetPosForIndexedAcces(int code)
+        private void ResetPosForIndexedAccess(int code)
         {
             ProductCodeToPosFirstNotLeasedItem[code] = ProductCodeToPosFirstNotLeasedItemInit[code];
         }
@@ -434,7 +434,7 @@ namespace CALBEREL.Atlas.License.LeasedLicense
 
         private void UpdateIndexedAccessAndReleaseEntry(LeasedLicenseEntry entry)
         {
-            ResetPosForIndexedAcces(entry.ProductInfo.Code);
+            ResetPosForIndexedAccess(entry.ProductInfo.Code);
             RemoveReleasedEntriesFromIndexedAccess(entry.UsedBy, entry.ProductInfo.Code, entry.ProductInfo.Edition, entry.ProductInfo.Version);
             entry.Release();
         }

@@ -187,8 +187,8 @@ namespace CALBEREL.Atlas.License.LeasedLicense
             if (isLicenseExpired && isLicenseAvailable)
             {
                 ReleaseLicense(request);
-                var isLeasedLicense = LeaseLicenseForUser(request);
-                return LicenseResponse.CreateForLeasedLicense(isLeasedLicense, LicenseEntries.GetXmlSingleLicense(isLeasedLicense));
+                var newLeasedLicense = LeaseLicenseForUser(request);
+                return LicenseResponse.CreateForLeasedLicense(newLeasedLicense, LicenseEntries.GetXmlSingleLicense(newLeasedLicense));
             }
 
             if (isLicenseExpired && !isLicenseAvailable)
@@ -311,7 +311,7 @@ namespace CALBEREL.Atlas.License.LeasedLicense
         private List<LeasedLicenseEntry> GetLicensesByProductAndOwner(Func<LeasedLicenseEntry, bool> predicateWithoutRestrictions,
                                                                       ATGuid productId, string licenseOwner)
         {
-            List<LeasedLicenseEntry> productsToLicenses = new List<LeasedLicenseEntry>();
+            List<LeasedLicenseEntry> matchingLicenses = new List<LeasedLicenseEntry>();
             var predicate = predicateWithoutRestrictions;
             if (IsSearchForSpecificOwner(productId, licenseOwner))
             {
@@ -326,8 +326,8 @@ namespace CALBEREL.Atlas.License.LeasedLicense
                 predicate = ExtendPredicateForSpecificProductAndSpecificOwner(predicate, productId, licenseOwner);
             }
 
-            _lock.ProcessInReadLock(() => { LicenseEntries.Where(predicate).ToList().ForEach(productsToLicenses.Add); });
-            return productsToLicenses;
+            _lock.ProcessInReadLock(() => { LicenseEntries.Where(predicate).ToList().ForEach(matchingLicenses.Add); });
+            return matchingLicenses;
         }
 
         private bool IsSearchForSpecificOwner(ATGuid productId, string licenseOwner)

@@ -50,10 +50,10 @@ namespace CALBEREL.Atlas.License.LeasedLicense
       var configGroupPath = UserManager.UserGetConfigGroupPath(guid);
       var userName = UserManager.UserGetName(guid, true, false);
 
-      if (IsOwnerUnknowned(configGroupPath, userName))
+      if (IsOwnerUnknown(configGroupPath, userName))
       {
         userName = ATLicenseIdentityService.Instance.GetNameByGuid(id);
-        if (IsOwnerUnknowned(configGroupPath, userName))
+        if (IsOwnerUnknown(configGroupPath, userName))
         {
           return ResX.Ids_LicenseOwnerUnknowned;
         }
@@ -71,7 +71,7 @@ namespace CALBEREL.Atlas.License.LeasedLicense
       return UserManager.UserGetConfigGroupId(userId);
     }
 
-    private static bool IsOwnerUnknowned(string configGroupPath, string name)
+    private static bool IsOwnerUnknown(string configGroupPath, string name)
     {
       return string.IsNullOrEmpty(configGroupPath) && string.IsNullOrEmpty(name);
     }

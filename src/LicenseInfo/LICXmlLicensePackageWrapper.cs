@@ -218,8 +218,8 @@ namespace CALBEREL.Atlas.License.LicenseInfo
 
     public bool ContainsLicensesWithOldVersion()
     {
-      var versionsQueriedFromNewServer = Package.GetAllProductLicenseElements().Count(IsLicenseForOlderServer);
-      return versionsQueriedFromNewServer > 0;
+      var licensesForOlderServer = Package.GetAllProductLicenseElements().Count(IsLicenseForOlderServer);
+      return licensesForOlderServer > 0;
     }
     #region accessor
     private LICXmlLicensePackage m_licensePackage;

@@ -33,9 +33,9 @@ namespace CALBEREL.Atlas.License.ManagerProxies
 
         protected abstract void ExecuteProc(object data);
 
-        protected bool TryExecuteManagerAction(Action<TManager> executeAction, out Exception occuredException)
+        protected bool TryExecuteManagerAction(Action<TManager> executeAction, out Exception occurredException)
         {
-            occuredException = null;
+            occurredException = null;
             TManager manager = null;
             try
             {
@@ -43,13 +43,13 @@ namespace CALBEREL.Atlas.License.ManagerProxies
             }
             catch (Exception e)
             {
-                occuredException = e;
+                occurredException = e;
                 return false;
             }
 
             if (manager == null)
             {
-                occuredException = new InvalidOperationException(string.Format("ATLoaderServices.GetObject(..) for {0} returned null", _objectName));
+                occurredException = new InvalidOperationException(string.Format("ATLoaderServices.GetObject(..) for {0} returned null", _objectName));
                 return false;
             }
 
@@ -61,7 +61,7 @@ namespace CALBEREL.Atlas.License.ManagerProxies
             }
             catch (Exception e)
             {
-                occuredException = e;
+                occurredException = e;
             }
 
             return false;

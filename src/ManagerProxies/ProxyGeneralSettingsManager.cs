@@ -23,14 +23,14 @@ namespace CALBEREL.Atlas.License.ManagerProxies
             bool isContingentEnabled = (bool) data;
 
             Exception enableContingentEx;
-            bool flag = TryExecuteManagerAction(manager =>
+            bool succeeded = TryExecuteManagerAction(manager =>
                                                       {
                                                           ATGeneralSettingsSerial settings = manager.GetSettings(false);
                                                           settings.LicenseContingentsEnabled = isContingentEnabled;
                                                           manager.SetSettings(settings, false);
                                                       },
                                                 out enableContingentEx);
-            if (!flag)
+            if (!succeeded)
                 LicenseLogService.InstanceEx.ERROR(enableContingentEx);
         }
     }

@@ -46,7 +46,7 @@ namespace CALBEREL.Atlas.License.PersistenceData
                     {
                         using (ATDataTransaction transaction = connection.StartDataAccess(true))
                         {
-                            using (SqlDataAdapter selectLicensesAdapter = CreateSqlDataDapter(conn))
+                            using (SqlDataAdapter selectLicensesAdapter = CreateSqlDataAdapter(conn))
                             {
                                 selectLicensesAdapter.Fill(resultLicensedDataSet);
                             }
@@ -191,7 +191,7 @@ namespace CALBEREL.Atlas.License.PersistenceData
 
         private void SaveToDatabase(SqlConnection a_Connection, DataSet a_dataSetToSave)
         {
-            using (SqlDataAdapter licensesAdapter = CreateSqlDataDapter(a_Connection))
+            using (SqlDataAdapter licensesAdapter = CreateSqlDataAdapter(a_Connection))
             {
                 licensesAdapter.Update(a_dataSetToSave.Tables[0]);
             }
@@ -199,7 +199,7 @@ namespace CALBEREL.Atlas.License.PersistenceData
 
         #endregion private functions
 
-        private SqlDataAdapter CreateSqlDataDapter(SqlConnection a_connection)
+        private SqlDataAdapter CreateSqlDataAdapter(SqlConnection a_connection)
         {
             SqlDataAdapter getLeasedLicensesAdapter = new SqlDataAdapter(SQL_SELECTALL, a_connection);
             SqlCommandBuilder updateLeasedLicensesBuilder = new SqlCommandBuilder(getLeasedLicensesAdapter);
