@@ -197,8 +197,7 @@ namespace CALBEREL.Atlas.License
 
         public ATLicenseFeatureClient CreateFeatureClient(ATLicenseFeatureRequest request)
         {
-            ATLicenseFeatureClient client = _builderForFeatureClients.Build(request);
-            return client;
+            return _builderForFeatureClients.Build(request);
         }
 
         public IEnumerable<ATProductCode> GetRequiredProductsForFeature(ATFeature feature)
@@ -429,8 +428,7 @@ namespace CALBEREL.Atlas.License
 
         public void Enable(IATLicenseContingent contingentConfig)
         {
-            ATLicenseContingent atLicenseContingentConfig = contingentConfig.ToATLicenseContingentConfig();
-            _branchLicenses.EnableContingent(atLicenseContingentConfig);
+            _branchLicenses.EnableContingent(contingentConfig.ToATLicenseContingentConfig());
         }
 
         public void Disable()

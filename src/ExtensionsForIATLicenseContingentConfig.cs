@@ -8,8 +8,7 @@ namespace CALBEREL.Atlas.License
         {
             var deepCopy = DeepCopyConfig(source.Configuration);
             var list = DeepCopyTimeStamp(source);
-            var licenseContingentConfig = new ATLicenseContingent(deepCopy, list);
-            return licenseContingentConfig;
+            return new ATLicenseContingent(deepCopy, list);
         }
 
         private static Dictionary<ATGuid, Dictionary<int, int>> DeepCopyConfig(Dictionary<ATGuid, Dictionary<int, int>> source)

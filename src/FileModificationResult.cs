@@ -16,16 +16,12 @@ namespace CALBEREL.Atlas.License
 
         public static FileModificationResult CreateFailed(ATResourceString errorMessage)
         {
-            var result = new FileModificationResult { ErrorMessage = errorMessage, Failed = true };
-
-            return result;
+            return new FileModificationResult { ErrorMessage = errorMessage, Failed = true };
         }
 
         public static FileModificationResult CreateSucceeded()
         {
-            var result = new FileModificationResult { Failed = false };
-
-            return result;
+            return new FileModificationResult { Failed = false };
         }
     }
 }

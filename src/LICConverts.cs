@@ -19,15 +19,13 @@ namespace CALBEREL.Atlas.License
                     containsLicensesWithOldVersion = true;
             }
 
-            ATLicensePackage returnCls = new ATLicensePackage(a_package.LicenseNumber, a_package.ComputerIdentifier, GetSystemId(a_package.SystemID), a_package.Email, licenseList)
+            return new ATLicensePackage(a_package.LicenseNumber, a_package.ComputerIdentifier, GetSystemId(a_package.SystemID), a_package.Email, licenseList)
             {
                 WarningTextDE = GetWarning(a_package.WarningTextDE, containsLicensesWithOldVersion),
                 WarningTextEN = GetWarning(a_package.WarningTextEN, containsLicensesWithOldVersion),
                 InfoTextDE = GetShortString(a_package.InfoTextDE),
                 InfoTextEN = GetShortString(a_package.InfoTextEN),
             };
-
-            return returnCls;
         }
 
         private static string GetWarning(string a_warningText, bool a_containsLicensesWithOldVersion)
@@ -56,8 +54,7 @@ namespace CALBEREL.Atlas.License
         {
             if (a_text == null)
                 return string.Empty;
-            string returnString = a_text.Trim(new char[] { ' ', '|' });
-            return returnString;
+            return a_text.Trim(new char[] { ' ', '|' });
         }
 
         private static string GetSystemId(string a_systemId)
@@ -84,16 +81,15 @@ namespace CALBEREL.Atlas.License
             {
                 ArrayList relatedSingleLicenses = new ArrayList();
 
-                ATSingleLicenseClient returnSingleLicenseClient = new ATSingleLicenseClient(a_license.Guid,
-                                                                                            a_licenseOwnerGuid,
-                                                                                            a_license.LicenseLfNr,
-                                                                                            ToLicenseProductInfo(a_license.ResultedProductInfo),
-                                                                                            a_license.ResultedLeaseTime,
-                                                                                            a_license.ProductSpecificInformations,
-                                                                                            ToLicense(a_license.License),
-                                                                                            relatedSingleLicenses,
-                                                                                            ToATLicenseBinaryDatas(a_license.BinaryDatas));
-                return returnSingleLicenseClient;
+                return new ATSingleLicenseClient(a_license.Guid,
+                                                 a_licenseOwnerGuid,
+                                                 a_license.LicenseLfNr,
+                                                 ToLicenseProductInfo(a_license.ResultedProductInfo),
+                                                 a_license.ResultedLeaseTime,
+                                                 a_license.ProductSpecificInformations,
+                                                 ToLicense(a_license.License),
+                                                 relatedSingleLicenses,
+                                                 ToATLicenseBinaryDatas(a_license.BinaryDatas));
             }
             return null;
         }

@@ -171,10 +171,8 @@ namespace CALBEREL.Atlas.License
             {
                 productName = atProductLicenseInfo.Description;
             }
-            var result = new ATLicenseProduct(ATGuid.EmptyGuid(), productName,
+            return new ATLicenseProduct(ATGuid.EmptyGuid(), productName,
                 atProductLicenseInfo.LicenseForUsers, atProductLicenseInfo.IsDemo, validUntil, leasedLicenseCount, usedLicenses);
-
-            return result;
         }
 
         internal string GetProductName(ATProductLicenseInfo productLicenseInfo)
@@ -384,7 +382,7 @@ namespace CALBEREL.Atlas.License
 
         public List<ATProductLicenseInfo> GetUserLicenseProductInfos()
         {
-            var userLicenseProductInfos = _productInfoLookUp.GetInfo(info =>
+            return _productInfoLookUp.GetInfo(info =>
                     !info.IsTapiLine() &&
                     info.LicenseForUsers && 
                     info.Version >= 9 &&
@@ -392,12 +390,11 @@ namespace CALBEREL.Atlas.License
                     false
                 ).Distinct(_comparerThatIgnoresValidUntil)
                 .ToList();
-            return userLicenseProductInfos;
         }
 
         public List<ATProductLicenseInfo> GetTapiLineLicenseProductInfos()
         {
-            var userTapiLineLicenseProductInfos = _productInfoLookUp.GetInfo(info =>
+            return _productInfoLookUp.GetInfo(info =>
                     info.IsTapiLine() &&
                     info.LicenseForUsers && 
                     info.Version >= 9 &&
@@ -405,7 +402,6 @@ namespace CALBEREL.Atlas.License
                     false
                 ).Distinct(_comparerThatIgnoresValidUntil)
                 .ToList();
-            return userTapiLineLicenseProductInfos;
         }
 
         public DataSet GetLicensesValidInformation()
@@ -644,8 +640,7 @@ namespace CALBEREL.Atlas.License
         private static string GetExpirationDate(ILICXmlProductLicense license)
         {
             var expirationDate = license.ExpirationDateToDateTime();
-            var expirationDateTime = expirationDate.ToString("d", CultureInfo.CurrentCulture.GetCultureByUserLanguageManager());
-            return expirationDateTime;
+            return expirationDate.ToString("d", CultureInfo.CurrentCulture.GetCultureByUserLanguageManager());
         }
     }
 }

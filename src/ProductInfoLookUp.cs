@@ -61,7 +61,7 @@ namespace CALBEREL.Atlas.License
         }
         private ATProductLicenseInfo CreateLicenseInfo(ILICXmlProductLicense xmlProductLicense, bool addLicenseTypeToDescription = true)
         {
-            ATProductLicenseInfo tmpLicenseInfo = new ATProductLicenseInfo(
+            return new ATProductLicenseInfo(
                 xmlProductLicense.Guid,
                 Int32.Parse(xmlProductLicense.ProductInfo.Code),
                 Int32.Parse(xmlProductLicense.ProductInfo.Edition),
@@ -71,8 +71,6 @@ namespace CALBEREL.Atlas.License
                 xmlProductLicense.LicenseForUsers,
                 xmlProductLicense.GetValidUntil(),
                 xmlProductLicense is LICXmlProductDemoLicense);
-
-            return tmpLicenseInfo;
         }
         private string GetDescription(ILICXmlProductLicense xmlProductLicense, bool addLicenseTypeToDescription)
         {
@@ -296,8 +294,7 @@ namespace CALBEREL.Atlas.License
                 return new List<ATProductLicenseInfo>();
             }
             var requestedProduct = requestedProducts.First();
-            var anotherProducts = this.GetInfo(p => p.Code == requestedProduct.Code && p.Guid != requestedProduct.Guid);
-            return anotherProducts;
+            return this.GetInfo(p => p.Code == requestedProduct.Code && p.Guid != requestedProduct.Guid);
         }
     }
 }

@@ -21,16 +21,12 @@ namespace CALBEREL.Atlas.License
 
         public static SaveFileResult CreateFailed(ATResourceString errorMessage)
         {
-            var result = new SaveFileResult { ErrorMessage = errorMessage, Failed = true };
-
-            return result;
+            return new SaveFileResult { ErrorMessage = errorMessage, Failed = true };
         }
 
         public static SaveFileResult CreateSucceeded(string pathToFile, string pathToTempFile)
         {
-           var result = new SaveFileResult {PathToFile = pathToFile, PathToTempFile = pathToTempFile, Failed = false};
-
-            return result;
+           return new SaveFileResult {PathToFile = pathToFile, PathToTempFile = pathToTempFile, Failed = false};
         }
     }
 }

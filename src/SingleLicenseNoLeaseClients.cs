@@ -498,15 +498,13 @@ namespace CALBEREL.Atlas.License
 
         private WeakReference<IATSingleLicenseNoLeaseClient> CreateWeakReference(IATSingleLicenseNoLeaseClient client)
         {
-            WeakReference<IATSingleLicenseNoLeaseClient> reference = new WeakReference<IATSingleLicenseNoLeaseClient>(client, false);
-            return reference;
+            return new WeakReference<IATSingleLicenseNoLeaseClient>(client, false);
         }
 
         private SynchronizedCollection<WeakReference<IATSingleLicenseNoLeaseClient>> CreateListOfWeakReferences(IATSingleLicenseNoLeaseClient client)
         {
             WeakReference<IATSingleLicenseNoLeaseClient> reference = CreateWeakReference(client);
-            SynchronizedCollection<WeakReference<IATSingleLicenseNoLeaseClient>> referenceSet = new SynchronizedCollection<WeakReference<IATSingleLicenseNoLeaseClient>> { reference };
-            return referenceSet;
+            return new SynchronizedCollection<WeakReference<IATSingleLicenseNoLeaseClient>> { reference };
         }
 
         private ConcurrentDictionary<int, SynchronizedCollection<WeakReference<IATSingleLicenseNoLeaseClient>>> CreateProductCodeToClient(IATSingleLicenseNoLeaseClient client)

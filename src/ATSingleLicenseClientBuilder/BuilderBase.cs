@@ -217,8 +217,7 @@ namespace CALBEREL.Atlas.License.ATSingleLicenseClientBuilder
     /// <returns></returns>
     protected ArrayList GetUpdateLicenseList()
     {
-      ArrayList result = new ArrayList();
-      return result;
+      return new ArrayList();
     }
 
     /// <summary>

@@ -442,8 +442,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
             IEnumerable<int> productCodes = BranchTree.GetProductCodes(notChangedBranchId);
             Dictionary<ATGuid, ATLicenseUserConfigRequestData> userToUserConfigRequest = CreateMapUserIdToUserConfigRequest(notChangedBranchId, originalBranchId, productCodes);
 
-            List<ATLicenseUserConfigRequestData> requests = userToUserConfigRequest.Values.ToList();
-            return requests;
+            return userToUserConfigRequest.Values.ToList();
         }
 
         private Dictionary<ATGuid, ATLicenseUserConfigRequestData> CreateMapUserIdToUserConfigRequest(ATGuid branchId, ATGuid originalBranchId, IEnumerable<int> productCodes)
@@ -652,8 +651,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
             var productCodes = BranchTree.GetProductCodes(branchId);
             var userToUserConfigRequest = CreateMapUserIdToUserConfigRequest(branchId, originalBranchId, productCodes);
 
-            var boundUsers = new BranchContent(branchId, userToUserConfigRequest.Values.ToList());
-            return boundUsers;
+            return new BranchContent(branchId, userToUserConfigRequest.Values.ToList());
         }
 
         public ATLicenseContingentInfo GetContingentInfo(IPendingLicenseRequests pendingLicenseRequests)
@@ -742,8 +740,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
             var restLicenses = currentCount - allocatedLicenses;
             ATLicenseContingentInfoProductState productState = originalCount == currentCount ?
                     ATLicenseContingentInfoProductState.Valid : ATLicenseContingentInfoProductState.ContingentReduced;
-            var infoEntry = new ATLicenseContingentInfoEntry(originalCount, currentCount, restLicenses, pendingLicenseRequests.GetCountPendingRequests(branchId, productCode), BranchTree.GetAllocatedUserCountForProduct(branchId, productCode), productState);
-            return infoEntry;
+            return new ATLicenseContingentInfoEntry(originalCount, currentCount, restLicenses, pendingLicenseRequests.GetCountPendingRequests(branchId, productCode), BranchTree.GetAllocatedUserCountForProduct(branchId, productCode), productState);
         }
 
         private bool ExistsLicensePackage()

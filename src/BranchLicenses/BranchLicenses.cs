@@ -282,10 +282,9 @@ namespace CALBEREL.Atlas.License.BranchLicenses
             IEnumerable<BranchScaleChangedData> branchesThatOwnsUsersWithPendingsAndNotOwnsFreeLicenses = branchesWithUnchangedOriginalContingent.Where(
                 branchUnchangedOriginalContingent => branchesToSort.Count(b => b.BranchId == branchUnchangedOriginalContingent.BranchId) == 0);
             branchesToSort.AddRange(branchesThatOwnsUsersWithPendingsAndNotOwnsFreeLicenses);
-            var outPut = from data in branchesToSort
-                         orderby data.TimeStamp
-                         select data;
-            return outPut;
+            return from data in branchesToSort
+                   orderby data.TimeStamp
+                   select data;
         }
 
         private void DoUpdateBranch(ATGuid branchId, Dictionary<int, int> contingent, string branchTimeStamp)
@@ -333,16 +332,13 @@ namespace CALBEREL.Atlas.License.BranchLicenses
         private Dictionary<ATGuid, Dictionary<int, int>> GetAssigned(ATLicenseContingentInfo contingentInfo)
         {
             Func<ATLicenseContingentInfoEntry, int> getProductCount = entry => entry.RealLicenseCount - entry.FreeLicenseCount;
-            Dictionary<ATGuid, Dictionary<int, int>> result = GetContingentData(contingentInfo, getProductCount);
-            return result;
+            return GetContingentData(contingentInfo, getProductCount);
         }
 
         private Dictionary<ATGuid, Dictionary<int, int>> GetConfigured(ATLicenseContingentInfo contingentInfo)
         {
-            Dictionary<ATGuid, Dictionary<int, int>> result =
-                GetContingentData(contingentInfo,
+            return GetContingentData(contingentInfo,
                     entry => entry.ConfiguredLicenseCount);
-            return result;
         }
 
         private Dictionary<ATGuid, Dictionary<int, int>> GetContingentData(ATLicenseContingentInfo contingentInfo,
@@ -640,8 +636,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
         {
             return _lock.ProcessInReadLock(() =>
             {
-                Dictionary<int, int> result = _branchLicenseEntries.GetProductCodeToUsedCount();
-                return result;
+                return _branchLicenseEntries.GetProductCodeToUsedCount();
             });
         }
 
@@ -649,8 +644,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
         {
             return _lock.ProcessInReadLock(() =>
             {
-                IEnumerable<ATGuid> result = _branchLicenseEntries.GetUserIds(productCode);
-                return result;
+                return _branchLicenseEntries.GetUserIds(productCode);
             });
         }
 
@@ -658,8 +652,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
         {
             return _lock.ProcessInReadLock(() =>
             {
-                IDictionary<ATGuid, List<int>> result = _branchLicenseEntries.GetAllUserIdsToProductCodes();
-                return result;
+                return _branchLicenseEntries.GetAllUserIdsToProductCodes();
             });
         }
 
@@ -690,8 +683,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
         {
             return _lock.ProcessInReadLock(() =>
             {
-                bool result = _branchLicenseEntries.IsLicenseAllocated(userId, productCode);
-                return result;
+                return _branchLicenseEntries.IsLicenseAllocated(userId, productCode);
             });
         }
         #endregion
@@ -702,8 +694,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
         {
             return _lock.ProcessInReadLock(() =>
             {
-                var requests = _pendingLicenseRequests.CreateDeepCopyFromContent();
-                return requests;
+                return _pendingLicenseRequests.CreateDeepCopyFromContent();
             });
         }
 
@@ -711,8 +702,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
         {
             return _lock.ProcessInReadLock(() =>
             {
-                var tree = _branchLicenseEntries.BranchTree.CreateDeepCopy();
-                return tree;
+                return _branchLicenseEntries.BranchTree.CreateDeepCopy();
             });
         }
 

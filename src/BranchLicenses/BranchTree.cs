@@ -191,9 +191,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
                 return new List<ATGuid>();
             }
             
-            var userIds = DoGetUserIds(branchId, productCode);
-                    
-            return userIds;
+            return DoGetUserIds(branchId, productCode);
         }
 
         private IEnumerable<ATGuid> DoGetUserIds(ATGuid branchId, int productCode)
@@ -278,9 +276,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
                 return false;
             }
                 
-            bool existsUser = ExistsUser(userInfo, usedBranchId, productCode, users);
-                
-            return existsUser;
+            return ExistsUser(userInfo, usedBranchId, productCode, users);
         }
 
         private bool IsUserMissing(UserInfo userInfo, int productCode)

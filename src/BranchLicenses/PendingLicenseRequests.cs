@@ -246,8 +246,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
 
         public SortedList<string, ATGuid> GetTimeStampsAndUserIdsOrderedByTimeStamp(ATGuid branchId, int productCode)
         {
-            SortedList<string, ATGuid> pendingUsers = new SortedList<string, ATGuid>(BranchTree[branchId][productCode]);
-            return pendingUsers;
+            return new SortedList<string, ATGuid>(BranchTree[branchId][productCode]);
         }
         
         public void Remove(ATGuid branchId, int productCode, string userTimeStamp)

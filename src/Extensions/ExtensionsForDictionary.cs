@@ -9,9 +9,7 @@ namespace CALBEREL.Atlas.License.Extensions
         public static Dictionary<T, T> CreateDeepCopy<T>(this Dictionary<T, T> source)
             where T : struct
         {
-            var copy = source.Keys.ToDictionary(key => key, key => source[key]);
-
-            return copy;
+            return source.Keys.ToDictionary(key => key, key => source[key]);
         }
     }
 }

@@ -12,9 +12,7 @@ namespace CALBEREL.Atlas.License.Features
             var singleLicenseClients = new List<ATSingleLicenseClient>();
 
             licenseRequests.ForEach(licenseRequest => singleLicenseClients.Add(ATLicenseServer.Instance.CreateSingleLicenseClient(licenseRequest)));
-            var featureClient = new ATLicenseFeatureClient(singleLicenseClients, request.Feature);
-
-            return featureClient;
+            return new ATLicenseFeatureClient(singleLicenseClients, request.Feature);
         }
 
         private List<ATLicenseRequest> CreateLicenseRequests(ATLicenseFeatureRequest request)
@@ -28,14 +26,12 @@ namespace CALBEREL.Atlas.License.Features
 
         private ATLicenseRequest CreateLicenseRequest(ATProductCode productCode, string usedBy)
         {
-            var licenseRequest = new ATLicenseRequest
+            return new ATLicenseRequest
             {
                 ProductCode = productCode.Code,
                 UsedBy = usedBy,
                 Version = 9
             };
-
-            return licenseRequest;
         }
     }
 }

@@ -11,8 +11,7 @@ namespace CALBEREL.Atlas.License.Helper
         {
             try
             {
-                object result = row[columnName];
-                return int.Parse(result.ToString());
+                return int.Parse(row[columnName].ToString());
             }
             catch
             {
@@ -27,8 +26,7 @@ namespace CALBEREL.Atlas.License.Helper
         {
             try
             {
-                object result = row[columnName];
-                return bool.Parse(result.ToString());
+                return bool.Parse(row[columnName].ToString());
             }
             catch
             {
@@ -43,8 +41,7 @@ namespace CALBEREL.Atlas.License.Helper
         {
             try
             {
-                object result = row[columnName];
-                return ATGuid.Parse(result.ToString());
+                return ATGuid.Parse(row[columnName].ToString());
             }
             catch
             {

@@ -63,8 +63,7 @@ namespace CALBEREL.Atlas.License.LeasedLicense
             return _lock.ProcessInUpgradeableReadLock(() =>
             {
                 var leasedEntries = LicenseEntries.GetLicenseEntries(request);
-                var leaseLicenses = LeaseOrExtendLeasedLicenses(leasedEntries, request);
-                return leaseLicenses;
+                return LeaseOrExtendLeasedLicenses(leasedEntries, request);
             });
         }
 
@@ -337,11 +336,10 @@ namespace CALBEREL.Atlas.License.LeasedLicense
 
         private Func<LeasedLicenseEntry, bool> ExtendPredicateForSpecificOwner(Func<LeasedLicenseEntry, bool> predicateToExtend, string licenseOwner)
         {
-            Func<LeasedLicenseEntry, bool> predicate = (entry) =>
-                                                       {
-                                                           return predicateToExtend.Invoke(entry) && IsLicenseAssignedToOwner(entry, licenseOwner);
-                                                       };
-            return predicate;
+            return (entry) =>
+                   {
+                       return predicateToExtend.Invoke(entry) && IsLicenseAssignedToOwner(entry, licenseOwner);
+                   };
         }
 
         private bool IsSearchForSpecificProduct(ATGuid productId, string licenseOwner)
@@ -351,11 +349,10 @@ namespace CALBEREL.Atlas.License.LeasedLicense
 
         private Func<LeasedLicenseEntry, bool> ExtendPredicateForSpecificProduct(Func<LeasedLicenseEntry, bool> predicateToExtend, ATGuid productId)
         {
-            Func<LeasedLicenseEntry, bool> predicate = (entry) =>
-                                                       {
-                                                           return predicateToExtend.Invoke(entry) && entry.ProductInfo.Guid == productId;
-                                                       };
-            return predicate;
+            return (entry) =>
+                   {
+                       return predicateToExtend.Invoke(entry) && entry.ProductInfo.Guid == productId;
+                   };
         }
 
         private bool IsSearchForSpecificProductAndSpecificOwner(ATGuid productId, string licenseOwner)
@@ -365,11 +362,10 @@ namespace CALBEREL.Atlas.License.LeasedLicense
 
         private Func<LeasedLicenseEntry, bool> ExtendPredicateForSpecificProductAndSpecificOwner(Func<LeasedLicenseEntry, bool> predicateToExtend, ATGuid productId, string licenseOwner)
         {
-            Func<LeasedLicenseEntry, bool> predicate = (entry) =>
-                                                       {
-                                                           return predicateToExtend.Invoke(entry) && entry.ProductInfo.Guid == productId && IsLicenseAssignedToOwner(entry, licenseOwner);
-                                                       };
-            return predicate;
+            return (entry) =>
+                   {
+                       return predicateToExtend.Invoke(entry) && entry.ProductInfo.Guid == productId && IsLicenseAssignedToOwner(entry, licenseOwner);
+                   };
         }
 
         internal bool IsLicenseAssignedToOwner(LeasedLicenseEntry leasedLicense, string ownerToSearch)

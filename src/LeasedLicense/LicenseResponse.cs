@@ -21,43 +21,40 @@ namespace CALBEREL.Atlas.License.LeasedLicense
 
         public static LicenseResponse CreateForLeasedLicense(LeasedLicenseEntry licenseEntry, XML.License.LICXmlSingleLicense xmlSingleLicense)
         {
-            LicenseResponse licenseResponse = new LicenseResponse
-                                              {
-                                                  ExpirationDate = licenseEntry.ExpirationDate,
-                                                  ProductInfo = licenseEntry.ProductInfo,
-                                                  State = LicenseResponseState.LicenseLeasedForUser,
-                                                  UsedBy = licenseEntry.UsedBy,
-                                                  ValidForUserUntil = licenseEntry.ValidForUserUntil,
-                                                  IsDemo = licenseEntry.Kind == LeasedLicenseEntry.LicenseKind.Demo,
-                                                  XmlSingleLicense = xmlSingleLicense
-                                              };
-            return licenseResponse;
+            return new LicenseResponse
+                   {
+                       ExpirationDate = licenseEntry.ExpirationDate,
+                       ProductInfo = licenseEntry.ProductInfo,
+                       State = LicenseResponseState.LicenseLeasedForUser,
+                       UsedBy = licenseEntry.UsedBy,
+                       ValidForUserUntil = licenseEntry.ValidForUserUntil,
+                       IsDemo = licenseEntry.Kind == LeasedLicenseEntry.LicenseKind.Demo,
+                       XmlSingleLicense = xmlSingleLicense
+                   };
         }
 
         public static LicenseResponse CreateForExpiredLicense(LeasedLicenseEntry licenseEntry, XML.License.LICXmlSingleLicense xmlSingleLicense)
         {
-            LicenseResponse licenseResponse = new LicenseResponse
-                                              {
-                                                  ExpirationDate = licenseEntry.ExpirationDate,
-                                                  ProductInfo = licenseEntry.ProductInfo,
-                                                  State = LicenseResponseState.LicenseExpired,
-                                                  UsedBy = licenseEntry.UsedBy,
-                                                  ValidForUserUntil = licenseEntry.ValidForUserUntil,
-                                                  IsDemo = licenseEntry.Kind == LeasedLicenseEntry.LicenseKind.Demo,
-                                                  XmlSingleLicense = xmlSingleLicense
-                                              };
-            return licenseResponse;
+            return new LicenseResponse
+                   {
+                       ExpirationDate = licenseEntry.ExpirationDate,
+                       ProductInfo = licenseEntry.ProductInfo,
+                       State = LicenseResponseState.LicenseExpired,
+                       UsedBy = licenseEntry.UsedBy,
+                       ValidForUserUntil = licenseEntry.ValidForUserUntil,
+                       IsDemo = licenseEntry.Kind == LeasedLicenseEntry.LicenseKind.Demo,
+                       XmlSingleLicense = xmlSingleLicense
+                   };
         }
 
         public static LicenseResponse CreateForNoMoreAvailableLicense(ATLicenseRequest request)
         {
-            LicenseResponse response = new LicenseResponse
-                                       {
-                                           State = LicenseResponseState.NoMoreAvailableLicense,
-                                           ProductInfo = CreateLicenseInfo(request),
-                                           UsedBy = request.UsedBy
-                                       };
-            return response;
+            return new LicenseResponse
+                   {
+                       State = LicenseResponseState.NoMoreAvailableLicense,
+                       ProductInfo = CreateLicenseInfo(request),
+                       UsedBy = request.UsedBy
+                   };
         }
 
         private static ATProductLicenseInfo CreateLicenseInfo(ATLicenseRequest request)
@@ -67,13 +64,12 @@ namespace CALBEREL.Atlas.License.LeasedLicense
 
         public static LicenseResponse CreateForNoLeasedClient(ATLicenseRequest request)
         {
-            LicenseResponse response = new LicenseResponse
-                                       {
-                                           State = LicenseResponseState.LicenseLeasedForUser,
-                                           ProductInfo = CreateLicenseInfo(request),
-                                           UsedBy = request.UsedBy
-                                       };
-            return response;
+            return new LicenseResponse
+                   {
+                       State = LicenseResponseState.LicenseLeasedForUser,
+                       ProductInfo = CreateLicenseInfo(request),
+                       UsedBy = request.UsedBy
+                   };
         }
 
         public override string ToString()

@@ -98,9 +98,7 @@ namespace CALBEREL.Atlas.License.ManagerProxies
         {
             (HashSet<string> allowedFunctions, ATConfigGroup defaultGroup) = GetActivatedFunctionsAndDefaultGroup(branchId);
 
-            List<ATFeature> activatedFeatures = GetManager().FunctionsToFeatures(allowedFunctions.ToList(), defaultGroup);
-
-            return activatedFeatures;
+            return GetManager().FunctionsToFeatures(allowedFunctions.ToList(), defaultGroup);
         }
 
         private (HashSet<string> allowedFunctions, ATConfigGroup defaultGroup) GetActivatedFunctionsAndDefaultGroup(ATGuid branchId)

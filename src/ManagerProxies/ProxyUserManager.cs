@@ -31,9 +31,7 @@ namespace CALBEREL.Atlas.License.ManagerProxies
             var userLicenseTimeStamp = string.Empty;
 
             var exists = GetManager().UserExists(userId, out branchId, out userLicenseTimeStamp);
-            var userInfo = new UserInfo(userId, exists, branchId, userLicenseTimeStamp);
-
-            return userInfo;
+            return new UserInfo(userId, exists, branchId, userLicenseTimeStamp);
         }
 
         protected override void ExecuteProc(object data)

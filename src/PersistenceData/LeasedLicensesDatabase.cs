@@ -125,7 +125,7 @@ namespace CALBEREL.Atlas.License.PersistenceData
             {
                 using (SqlCommand cmdDeleteTable = new SqlCommand(SQL_DELETETABLE, a_Connection))
                 {
-                    int result = cmdDeleteTable.ExecuteNonQuery(); //throw exception if it doesn't exist
+                    cmdDeleteTable.ExecuteNonQuery(); //throw exception if it doesn't exist
                 }
             }
             catch
@@ -178,7 +178,7 @@ namespace CALBEREL.Atlas.License.PersistenceData
             {
                 using (SqlCommand cmdCount = new SqlCommand(SQL_COUNT, a_Connection))
                 {
-                    int result = cmdCount.ExecuteNonQuery(); //throw exception if it doesn't exist
+                    cmdCount.ExecuteNonQuery(); //throw exception if it doesn't exist
                 }
                 exist = true;
             }
