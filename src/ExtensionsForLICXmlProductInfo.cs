@@ -8,7 +8,7 @@ namespace CALBEREL.Atlas.License
         {
             var productCode = int.Parse(xmlProductInfo.Code);
             ATProductCode atProductCode = ATProductCode.Parse(productCode);
-            if (atProductCode.Code == -1)
+            if (atProductCode.Code == (int)Product.Unknown)
             {
                 return xmlProductInfo.Description;
             }

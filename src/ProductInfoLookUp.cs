@@ -207,7 +207,7 @@ namespace CALBEREL.Atlas.License
             {
                 return ATProductCode.Parse(productIdInfos.First().Code);
             }
-            return ATProductCode.Parse(-1);
+            return ATProductCode.Parse((int)Product.Unknown);
         }
 
         /// <summary>

@@ -10,7 +10,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
     {
         private const string LogSource                    = "ATLicenseServer - BranchTree";
         private readonly ProxyUserManager                _proxyUserManager;
-        internal readonly ATGuid                         NoContingentBranchId = new ATGuid("{00000000-1111-2222-3333-444444444444}");
+        internal readonly ATGuid                         NoContingentBranchId = ATLicenseContingentInfo.NoContingentBranchId;
         internal readonly Dictionary<ATGuid, Dictionary<int, Dictionary<ATGuid, string>>> _branchTreeForPerformantUserCheck;
 
 

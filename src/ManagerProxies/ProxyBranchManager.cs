@@ -68,10 +68,10 @@ namespace CALBEREL.Atlas.License.ManagerProxies
         {
             Dictionary<int, int> productToAssignedCount = new Dictionary<int, int>
                                                           {
-                                                              { 0, branch.LicenseCountFoundationAssigned },
-                                                              { 44, branch.LicenseCountFeatureAssigned },
-                                                              { 27, branch.LicenseCountVoicemailAssigned },
-                                                              { 26, branch.LicenseCountFaxAssigned }
+                                                              { (int)Product.XPhoneFoundation, branch.LicenseCountFoundationAssigned },
+                                                              { (int)Product.XPhoneFoundationFeaturePack, branch.LicenseCountFeatureAssigned },
+                                                              { (int)Product.VoiceMail, branch.LicenseCountVoicemailAssigned },
+                                                              { (int)Product.Fax, branch.LicenseCountFaxAssigned }
                                                           };
             return productToAssignedCount;
         }

@@ -173,10 +173,10 @@ namespace CALBEREL.Atlas.User
                         continue;
                     }
 
-                    branch.LicenseCountFoundationAssigned = GetCount(counts, 0);
-                    branch.LicenseCountFeatureAssigned = GetCount(counts, 44);
-                    branch.LicenseCountVoicemailAssigned = GetCount(counts, 27);
-                    branch.LicenseCountFaxAssigned = GetCount(counts, 26);
+                    branch.LicenseCountFoundationAssigned = GetCount(counts, (int)Product.XPhoneFoundation);
+                    branch.LicenseCountFeatureAssigned = GetCount(counts, (int)Product.XPhoneFoundationFeaturePack);
+                    branch.LicenseCountVoicemailAssigned = GetCount(counts, (int)Product.VoiceMail);
+                    branch.LicenseCountFaxAssigned = GetCount(counts, (int)Product.Fax);
                 }
             }
         }
