@@ -20,7 +20,7 @@ namespace AtlasLicense.Tests
         private static readonly CultureInfo German = new CultureInfo("de-DE");
         private readonly List<ATGuid> _lines = new List<ATGuid>();
 
-        // ---------------- job 12: product overview ----------------
+        // ---------------- product overview ----------------
 
         [Fact]
         public void Product_overview_has_one_row_per_licence_with_total_and_used_counts()
@@ -52,7 +52,7 @@ namespace AtlasLicense.Tests
             }
         }
 
-        // ---------------- job 13: who holds licences ----------------
+        // ---------------- who holds licences ----------------
 
         [Fact]
         public void Holders_of_user_and_tapi_line_licences_are_listed_and_filtered_by_product_and_owner()
@@ -86,7 +86,7 @@ namespace AtlasLicense.Tests
             }
         }
 
-        // ---------------- job 14: expiry warnings ----------------
+        // ---------------- expiry warnings ----------------
 
         [Fact]
         public void Expiry_warnings_have_a_row_per_expiry_day_with_text_and_products()

@@ -14,7 +14,7 @@ using State = CALBEREL.Atlas.ATSingleLicenseClient.enumLicenseState;
 
 namespace AtlasLicense.Tests
 {
-    /// <summary>Branch licences (jobs 9, 10 and 15) through ATLicenseServer, with the host's managers as TestHost registers them.</summary>
+    /// <summary>Branch licences, contingents and the expiry timer through ATLicenseServer, with the host's managers as TestHost registers them.</summary>
     public class BranchLicenseTests
     {
         private static readonly ATGuid BranchA = new ATGuid("{aaaaaaaa-0000-0000-0000-000000000001}");
@@ -22,7 +22,7 @@ namespace AtlasLicense.Tests
         private static readonly ATGuid BranchC = new ATGuid("{cccccccc-0000-0000-0000-000000000003}");
 
         [Fact]
-        public void Job9_requests_are_allocated_oldest_first_the_rest_wait_and_a_release_hands_the_licence_on()
+        public void Requests_are_allocated_oldest_first_the_rest_wait_and_a_release_hands_the_licence_on()
         {
             using (var host = new TestHost())
             {
@@ -56,7 +56,7 @@ namespace AtlasLicense.Tests
         }
 
         [Fact]
-        public void Job10_contingents_split_licences_per_branch_trim_the_youngest_and_Disable_returns_one_pool()
+        public void Contingents_split_licences_per_branch_trim_the_youngest_and_Disable_returns_one_pool()
         {
             using (var host = new TestHost())
             {
@@ -93,7 +93,7 @@ namespace AtlasLicense.Tests
         }
 
         [Fact]
-        public void Job15_expired_demo_licences_are_left_out_and_the_expiry_timer_reinitialises_branch_licences()
+        public void Expired_demo_licences_are_left_out_and_the_expiry_timer_reinitialises_branch_licences()
         {
             using (var host = new TestHost())
             {

@@ -13,7 +13,7 @@ namespace AtlasLicense.Tests
     {
         private static readonly ATGuid Branch = ATGuid.NewGuid();
 
-        // ---------------- job 11: features ----------------
+        // ---------------- features ----------------
 
         [Fact]
         public void Feature_client_holds_a_licence_client_per_required_product_and_features_follow_allocations()
@@ -39,7 +39,7 @@ namespace AtlasLicense.Tests
             }
         }
 
-        // ---------------- job 16: debug data ----------------
+        // ---------------- debug data ----------------
 
         [Fact]
         public void Debug_data_shows_product_infos_pending_requests_branch_tree_client_states_and_groups_with_errors()

@@ -23,7 +23,7 @@ namespace AtlasLicense.Tests
         private static int UsedCount(ATLicenseServer server, string productName) =>
             server.GetProductLicensesInfoList().Cast<ATLicenseProduct>().Single(p => p.ProductName == productName).LeasedLicenseCount;
 
-        // Job 5: a free entry is leased to the requesting user; an unknown product code is not allocated.
+        // A free entry is leased to the requesting user; an unknown product code is not allocated.
         [Fact]
         public void CreateSingleLicenseClient_leases_a_free_entry_to_the_user()
         {
@@ -42,7 +42,7 @@ namespace AtlasLicense.Tests
             }
         }
 
-        // Job 6: renew keeps a held lease, reset frees one entry, reset-all frees every lease of a user.
+        // Renew keeps a held lease, reset frees one entry, reset-all frees every lease of a user.
         [Fact]
         public void Renew_reset_and_reset_all_change_what_the_next_request_gets()
         {
@@ -68,7 +68,7 @@ namespace AtlasLicense.Tests
             }
         }
 
-        // Job 7: one leased client per entry up to SizeLimit; nothing without a server licence.
+        // One leased client per entry up to SizeLimit; nothing without a server licence.
         [Fact]
         public void CreateMultipleLicenseClient_leases_entries_up_to_the_size_limit()
         {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace AtlasLicense.Tests
 {
-    /// <summary>Jobs 3, 4 and 8: the licence file, read by LicenseInfo behind (or, where said, at) the hardware-id check.</summary>
+    /// <summary>The licence file: installed, checked, removed, described and counted, read by LicenseInfo behind (or, where said, at) the hardware-id check.</summary>
     public class LicenseFileTests
     {
         private static ATLicenseRequest TapiLine() =>

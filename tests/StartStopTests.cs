@@ -7,7 +7,7 @@ using Xunit;
 
 namespace AtlasLicense.Tests
 {
-    /// <summary>Jobs 1 and 2 through the start: the example host runs ATLicenseServer.Instance in its own process.</summary>
+    /// <summary>Start, stop and the hardware id through the start: the example host runs ATLicenseServer.Instance in its own process.</summary>
     public class StartStopTests
     {
         [Fact]

@@ -25,7 +25,7 @@ namespace AtlasLicense.Tests
         public HardwareIdCheckResult Check(string toCheck) => HardwareIdCheckResult.Valid;
     }
 
-    /// <summary>One licence, as it stands in a package (GAPS.md section 5).</summary>
+    /// <summary>One licence, as it stands in a package.</summary>
     internal sealed class Lic
     {
         public int Code, Edition = 1, Version = 9, Count = 1, LeaseTime = 600;
