@@ -1,4 +1,5 @@
-// Stand-in for the scheduler System.Threading.Tasks.Schedulers.LimitedConcurrencyLevelTaskScheduler: runs at most n queued tasks at once on the thread pool.
+// Stand-in for System.Threading.Tasks.Schedulers.LimitedConcurrencyLevelTaskScheduler of Microsoft's ParallelExtensionsExtras
+// samples (not part of .NET Framework 4.8, and no package of it is served here): runs at most n queued tasks at once on the thread pool.
 using System.Collections.Generic;
 using System.Linq;
 
