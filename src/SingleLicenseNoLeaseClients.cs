@@ -267,7 +267,7 @@ namespace CALBEREL.Atlas.License
                 {
                     IATSingleLicenseNoLeaseClient client = null;
                     int index = 0;
-                    foreach (WeakReference<IATSingleLicenseNoLeaseClient> reference in _userIdToClientReferences[userId][productCode])
+                    foreach (WeakReference<IATSingleLicenseNoLeaseClient> reference in _userIdToClientReferences[userId][productCode].ToList())
                     {
                         if (!reference.TryGetTarget(out client))
                         {
@@ -308,6 +308,7 @@ namespace CALBEREL.Atlas.License
                             if (HasUserNoMoreReferencesForProduct(userId, productCode))
                             {
                                 RemoveClientReferenceContainerForProduct(userId, productCode);
+                                RemoveUserFromProduct(userId, productCode);
                             }
 
                             if (HasUserNoMoreReferencesForAnyProduct(userId))
@@ -315,7 +316,6 @@ namespace CALBEREL.Atlas.License
                                 RemoveClient(userId);
                             }
 
-                            RemoveUserFromProduct(userId, productCode);
                             if (HasProductNoMoreUsers(productCode))
                             {
                                 RemoveUserContainer(productCode);

@@ -219,6 +219,26 @@ namespace AtlasLicense.Tests
         }
 
         [Fact]
+        public void A_client_the_garbage_collector_took_is_forgotten_while_the_user_keeps_the_product_for_his_living_client()
+        {
+            using (var host = new TestHost())
+            {
+                var server = host.Start(Package.WithServer(new Lic(0)));
+                var user = AddUser(host, BranchA, "01");
+                var client = NoLeaseClient(server, user, 0);
+                var clients = (SingleLicenseNoLeaseClients)Field(server, "_singleLicenseNoLeaseClients");
+                var references = clients._userIdToClientReferences[user.ObjectGuid][0];
+                references.Add(new WeakReference<IATSingleLicenseNoLeaseClient>(null));
+
+                server.ProcessLicenseRequests(Requests(Request(user, 0)), Requests());
+
+                Assert.True(WaitFor(() => client.State == State.Valid));
+                Assert.Single(references);
+                Assert.Contains(user.ObjectGuid, clients._productCodesToUserIds[0]);
+            }
+        }
+
+        [Fact]
         public void Disable_returns_waiting_users_to_one_pool_oldest_first_and_Reset_releases_everyone()
         {
             using (var host = new TestHost())
