@@ -210,6 +210,14 @@ namespace AtlasLicense.Tests
                 server.Update(BranchA, new Dictionary<int, int> { { 0, 2 } }, "2019");
                 Assert.Equal(new[] { 1, 1, 0 }, users.Select(user => server.GetProductCodes(BranchA, user.ObjectGuid).Count));
 
+                // an update of a branch the contingent lacks is logged with the contingent's state, as every other operation logs it
+                var log = new System.IO.StringWriter();
+                var listener = new TextWriterTraceListener(log);
+                Trace.Listeners.Add(listener);
+                try { server.Update(BranchC, new Dictionary<int, int> { { 0, 1 } }, "2021"); }
+                finally { Trace.Listeners.Remove(listener); }
+                Assert.Contains("(contingent disabled: False, operation: UpdateBranch)", log.ToString());
+
                 var b = AddUser(host, BranchB, "04");
                 server.Add(BranchB, new Dictionary<int, int> { { 0, 2 } }, "2020");
                 server.ProcessLicenseRequests(Requests(Request(b, 0)), Requests());

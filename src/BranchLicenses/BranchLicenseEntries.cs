@@ -321,7 +321,7 @@ namespace CALBEREL.Atlas.License.BranchLicenses
             if (IsContingentDisabled()) return new UpdateBranchResult(false);
             if (!ContingentConfig.ContainsBranch(branchId))
             {
-                throw new BranchLicenseException(ResX.Ids_LicenseBranchDoesNotExistsException(branchId, !IsContingentDisabled(), "UpdateBranch"));
+                throw new BranchLicenseException(ResX.Ids_LicenseBranchDoesNotExistsException(branchId, IsContingentDisabled(), "UpdateBranch"));
             }
 
             bool isBranchScaleChanged = IsBranchScaleChanged(ContingentConfig.Configuration[branchId], newContingent);
