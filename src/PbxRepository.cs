@@ -39,7 +39,7 @@ namespace CALBEREL.Atlas.License
                 return string.Format("{0} - ", a_lineObject.Name);
 
             if (a_lineObject.Name == a_lineObject.LineAddress)
-                return string.Format("{0} ", a_lineObject.Name);
+                return string.Format("{0} - ", a_lineObject.Name);
 
             return string.Format("{0} ({1}) - ", a_lineObject.Name, a_lineObject.LineAddress);
         }

@@ -60,12 +60,13 @@ namespace AtlasLicense.Tests
             using (var host = NewHost())
             {
                 var teamDesk = new Lic(48) { Expires = Package.InYears(2) };
-                var server = host.Start(Package.WithServer(teamDesk, new Lic(21), new Lic(0)));
+                var server = host.Start(Package.WithServer(teamDesk, new Lic(21) { Count = 2 }, new Lic(0)));
                 var alice = AddUser(host, "Alice Smith", "Sales", "CORP\\u1", "Support");
                 var bob = AddUser(host, "Bob Miller", "Sales", "CORP\\u2");
                 Lease(server, 48, alice.ObjectGuid);
                 Allocate(server, bob, "1", 0);
                 Lease(server, 21, AddLine("Line 1", "201", "PBX A", "Alice Smith", "Bob Miller"));
+                Lease(server, 21, AddLine("202", "202", "PBX B"));
 
                 var holders = UserLicenses(server, ATGuid.EmptyGuid(), "");
                 Assert.Equal(2, holders.Count);
@@ -79,9 +80,9 @@ namespace AtlasLicense.Tests
                 Assert.Equal(new[] { leased.ProductName }, Owners(server, new ATGuid(teamDesk.Guid), ""));
                 Assert.Empty(UserLicenses(server, ATGuid.EmptyGuid(), "nobody"));
 
-                var line = server.GetLeasedTapiLineLicenses(ATGuid.EmptyGuid(), "").Cast<ATUserLicenseListEntry>().Single();
-                Assert.Equal("Line 1 (201) - PBX A (Alice Smith, Bob Miller)", line.LicenseOwner.TrimEnd());
-                Assert.Equal("TAPI Line", line.ProductName);
+                var lines = server.GetLeasedTapiLineLicenses(ATGuid.EmptyGuid(), "").Cast<ATUserLicenseListEntry>().OrderBy(line => line.LicenseOwner).ToList();
+                Assert.Equal(new[] { "202 - PBX B", "Line 1 (201) - PBX A (Alice Smith, Bob Miller)" }, lines.Select(line => line.LicenseOwner.TrimEnd()));
+                Assert.All(lines, line => Assert.Equal("TAPI Line", line.ProductName));
                 Assert.Empty(server.GetLeasedTapiLineLicenses(ATGuid.EmptyGuid(), "nobody"));
             }
         }
